@@ -64,3 +64,38 @@ public sealed class OnlineMetadataTranslation
     public string LocalName { get; set; } = "";
     public string DataJson { get; set; } = "{}";
 }
+
+public sealed class OnlineMetadataVideo
+{
+    public string ProviderId { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Key { get; set; } = "";
+    public string Site { get; set; } = "";
+    public string VideoType { get; set; } = "";
+    public string Language { get; set; } = "";
+    public string Country { get; set; } = "";
+    public int Size { get; set; }
+    public bool IsOfficial { get; set; }
+    public string PublishedAt { get; set; } = "";
+}
+
+public sealed class OnlineMetadataArtwork
+{
+    public string ArtworkType { get; set; } = "";
+    public string FilePath { get; set; } = "";
+    public string Language { get; set; } = "";
+    public int Width { get; set; }
+    public int Height { get; set; }
+    public double AspectRatio { get; set; }
+    public double VoteAverage { get; set; }
+    public int VoteCount { get; set; }
+}
+
+public sealed class OnlineMetadataFact
+{
+    public string Namespace { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Value { get; set; } = "";
+    public string ProviderId { get; set; } = "";
+    public int DisplayOrder { get; set; }
+}
