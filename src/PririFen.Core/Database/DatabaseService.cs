@@ -485,8 +485,7 @@ SET Title = $title,
     IsFavorite = $isFavorite,
     VideoMode = $videoMode,
     Projection = $projection,
-    StereoLayout = $stereoLayout,
-    SmiMetadataJson = $smiMetadataJson
+    StereoLayout = $stereoLayout
 WHERE Id = $id;";
 
         command.Parameters.AddWithValue("$id", id);
@@ -556,7 +555,8 @@ SET Title = $title,
     Year = $year,
     VideoMode = $videoMode,
     Projection = $projection,
-    StereoLayout = $stereoLayout
+    StereoLayout = $stereoLayout,
+    SmiMetadataJson = $smiMetadataJson
 WHERE Id = $id;";
 
         command.Parameters.AddWithValue("$id", item.Id);
