@@ -54,4 +54,15 @@ public sealed class FoundationTests : IDisposable
         Assert.Equal("Filmy", loaded.Dlna.LibraryShares.Single().Categories.Single());
         Assert.Equal("Seriály", loaded.WebServer.LibraryShares.Single().Categories.Single());
     }
+
+    [Fact]
+    public void TranslationWithPlaceholdersFormatsInTheAppliedLanguage()
+    {
+        var languageService = new LanguageService();
+        languageService.ApplyLanguage("en");
+        Assert.Equal("Episodes: 8, seasons: 2", string.Format(languageService.Translate("SeriesEdit.Summary"), 8, 2));
+        languageService.ApplyLanguage("cs");
+        Assert.Equal("Epizody: 8, řady: 2", string.Format(new LanguageService().Translate("SeriesEdit.Summary"), 8, 2));
+        Assert.Equal("Seriál", languageService.LoadTranslations("cs", ["Seriál"])["Seriál"]);
+    }
 }
