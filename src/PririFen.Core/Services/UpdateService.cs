@@ -269,3 +269,13 @@ public class UpdateService
                ?? "1.0.0";
     }
 }
+
+public enum UpdateCheckStatus
+{
+    SourceMissing,
+    SourceUnavailable,
+    NotInstalled,
+    NoUpdates,
+    UpdateAvailable,
+    Failed
+}
