@@ -5,7 +5,6 @@ using PririFen.Config;
 using PririFen.Database;
 using PririFen.Models;
 using PririFen.Services;
-using PririFen.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -630,6 +629,7 @@ public partial class SettingsWindow : Window
         await sourceStream.CopyToAsync(targetStream);
 
         string relativePath = Path.GetRelativePath(_config.LibraryRoot, destinationPath);
+        owner.PosterRelativePath = relativePath;
         databaseService.UpdateMediaItemArtwork(owner.Id, relativePath, owner.ThumbnailRelativePath);
 
         return 1;

@@ -1,4 +1,3 @@
-using LibVLCSharp.Shared;
 using Microsoft.Win32;
 using System.IO;
 using System.Net.Http;
@@ -15,11 +14,8 @@ using PririFen.Config;
 using PririFen.Database;
 using PririFen.Models;
 using PririFen.Services;
-using PririFen.Services.Registry;
 using PririFen.Services.Remux;
-using PririFen.ViewModels;
 using Velopack;
-using Microsoft.Extensions.DependencyInjection;
 using DlnaServers = PririFen.Services.MediaServer;
 using WebServers = PririFen.Services.WebServer;
 using WebModels = PririFen.Models.WebServer;

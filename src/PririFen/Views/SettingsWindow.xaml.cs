@@ -9,12 +9,10 @@ using PririFen.Models.WebServer;
 using PririFen.Services.MediaServer;
 using PririFen.Services.WebServer;
 using PririFen.Views.WebServer;
-using PririFen.Utilities;
 using Microsoft.Data.Sqlite;
 using Velopack;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using PririFen.Views.Dialogs;
 using Microsoft.Win32;
 using Path = System.IO.Path;
 
