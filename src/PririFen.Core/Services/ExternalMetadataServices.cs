@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using PririFen.Config;
-using PririFen.Scraping;
 
 namespace PririFen.Services;
 

@@ -7,11 +7,11 @@ namespace PririFen.Services;
 
 public class TmdbMetadataService : IOnlineMetadataService
 {
-    private const string ApiBaseUrl = "https://api.themoviedb.org/3";
-    private const string ImageBaseUrl = "https://image.tmdb.org/t/p/w500";
-    private const string BackdropImageBaseUrl = "https://image.tmdb.org/t/p/w1280";
-    private const string LogoImageBaseUrl = "https://image.tmdb.org/t/p/w500";
-    private const string ProfileImageBaseUrl = "https://image.tmdb.org/t/p/w185";
+    private static string ApiBaseUrl => OnlineMetadataEndpoints.TmdbApiUrl;
+    private static string ImageBaseUrl => OnlineMetadataEndpoints.TmdbImageUrl + "/w500";
+    private static string BackdropImageBaseUrl => OnlineMetadataEndpoints.TmdbImageUrl + "/w1280";
+    private static string LogoImageBaseUrl => OnlineMetadataEndpoints.TmdbImageUrl + "/w500";
+    private static string ProfileImageBaseUrl => OnlineMetadataEndpoints.TmdbImageUrl + "/w185";
 
     private readonly string _apiKey;
     private readonly string _language;

@@ -7,7 +7,7 @@ namespace PririFen.Services;
 
 public partial class TvMazeSeriesMetadataService : IOnlineSeriesMetadataService
 {
-    private const string ApiBaseUrl = "https://api.tvmaze.com";
+    private static string ApiBaseUrl => OnlineMetadataEndpoints.TvMazeApiUrl;
 
     public async Task<List<OnlineSeriesSearchResult>> SearchSeriesAsync(string query, CancellationToken cancellationToken = default)
     {
