@@ -119,7 +119,7 @@ public class OmdbMetadataService : IOnlineMetadataService
         public List<OmdbSearchMovieResult>? Search { get; set; }
     }
 
-    private sealed class OmdbSearchMovieResult
+    private class OmdbSearchMovieResult
     {
         [JsonPropertyName("imdbID")]
         public string? ImdbId { get; set; }
@@ -134,17 +134,8 @@ public class OmdbMetadataService : IOnlineMetadataService
         public string? Poster { get; set; }
     }
 
-    private sealed class OmdbMovieDetailsResponse
+    private sealed class OmdbMovieDetailsResponse : OmdbSearchMovieResult
     {
-        [JsonPropertyName("imdbID")]
-        public string? ImdbId { get; set; }
-
-        [JsonPropertyName("Title")]
-        public string? Title { get; set; }
-
-        [JsonPropertyName("Year")]
-        public string? Year { get; set; }
-
         [JsonPropertyName("Genre")]
         public string? Genre { get; set; }
 
@@ -165,8 +156,5 @@ public class OmdbMetadataService : IOnlineMetadataService
 
         [JsonPropertyName("Runtime")]
         public string? Runtime { get; set; }
-
-        [JsonPropertyName("Poster")]
-        public string? Poster { get; set; }
     }
 }
