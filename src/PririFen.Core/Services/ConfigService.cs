@@ -57,9 +57,10 @@ public class ConfigService
     {
         return
         [
-            new ImportMask { Name = "Název (Rok)", Pattern = "{Title} ({Year})" },
-            new ImportMask { Name = "Název - Originální název (Rok)", Pattern = "{Title} - {OriginalTitle} ({Year})" },
-            new ImportMask { Name = "Název.Rok.Kvalita", Pattern = "{Title}.{Year}.{Quality}" }
+            new ImportMask { Pattern = "{Title} ({Year}) - {Actors}" },
+            new ImportMask { Pattern = "{Title} - {OriginalTitle} ({Year})*" },
+            new ImportMask { Pattern = "{Title} ({Year})*" },
+            new ImportMask { Pattern = "{Title}.{Year}.{Quality}*" }
         ];
     }
 }
