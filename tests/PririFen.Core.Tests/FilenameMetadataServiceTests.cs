@@ -26,11 +26,11 @@ public class FilenameMetadataServiceTests
             new() { Pattern = "{Year} - {Title} ({Actors}) {Quality}*" }
         ];
 
-        var metadata = FilenameMetadataService.Parse("1999 - Pelíšky (Jiří Kodet, Emília Vášáryová) 2160p CZ-Dab SK Titulky.mkv", masks, "Filmy");
+        var metadata = FilenameMetadataService.Parse("1999 - Pelíšky (Jiří Kodet, Ben Titus) 2160p CZ-Dab SK Titulky.mkv", masks, "Filmy");
 
         Assert.True(metadata.IsFromImportMask);
         Assert.Equal(("Pelíšky", 1999, "2160p"), (metadata.Title, metadata.Year, metadata.Quality));
-        Assert.Equal("Jiří Kodet, Emília Vášáryová", metadata.Actors);
+        Assert.Equal("Jiří Kodet, Ben Titus", metadata.Actors);
         Assert.Equal(("CZ", "SK"), (metadata.Dubbing, metadata.Subtitles));
     }
 

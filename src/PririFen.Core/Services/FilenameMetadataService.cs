@@ -83,7 +83,9 @@ public static partial class FilenameMetadataService
 
     private static List<Marker> FindMarkers(string name)
     {
+        // The marker regex has no word boundaries: "Ben Titus" must not read as English subtitles.
         return KnownMediaTags.AudioSubtitleMarkerRegex().Matches(name)
+            .Where(match => match.Index == 0 || !char.IsLetterOrDigit(name[match.Index - 1]))
             .Select(match =>
             {
                 // The marker regex stops inside words such as "dabing"; the marker text runs to the word's end.

@@ -59,7 +59,7 @@ public class PosterCleanupService
     {
         var result = new PosterCleanupResult();
         var items = _databaseService.GetAllMediaItems();
-        var usedPosterPaths = GetUsedPaths(items.Select(item => item.PosterRelativePath));
+        var usedPosterPaths = GetUsedPaths(items.Select(item => item.PosterRelativePath).Concat(items.Select(item => item.SeasonPosterRelativePath)));
         var usedThumbnailPaths = GetUsedPaths(items.Select(item => item.ThumbnailRelativePath));
         var usedBackdropPaths = GetUsedPaths(items.Select(item => item.BackdropRelativePath));
         var usedLogoPaths = GetUsedPaths(items.Select(item => item.LogoRelativePath));
