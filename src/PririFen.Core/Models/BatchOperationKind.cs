@@ -1,0 +1,7 @@
+namespace PririFen.Models;
+
+public enum BatchOperationKind
+{
+    Remux,
+    IntegrityCheck
+}

@@ -1,0 +1,8 @@
+namespace PririFen.Models;
+
+public enum BatchOperationReportStatus
+{
+    Converted,
+    Skipped,
+    Failed
+}

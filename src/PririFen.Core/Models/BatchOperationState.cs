@@ -1,0 +1,9 @@
+namespace PririFen.Models;
+
+public enum BatchOperationState
+{
+    Queued,
+    Running,
+    Completed,
+    Failed
+}
