@@ -2,11 +2,12 @@
 # Two network namespaces joined by a veth pair, so SSDP multicast between the DLNA server and the stand-in TV
 # (tv.py) never leaves this machine: pririfen-srv (10.77.0.1/30) for the server and the tests,
 # pririfen-tv (10.77.0.2/30) for the TV. Needs root and iproute2.
-#   netns.sh up     create them (multicast routed over the veth pair)
+#   netns.sh up     create them anew (multicast routed over the veth pair)
 #   netns.sh down   remove them
 set -eu
 case "${1:-}" in
   up)
+    "$0" down
     ip netns add pririfen-srv
     ip netns add pririfen-tv
     ip link add pririfen-srv0 type veth peer name pririfen-tv0

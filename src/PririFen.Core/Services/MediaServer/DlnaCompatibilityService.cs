@@ -61,11 +61,6 @@ public sealed class DlnaCompatibilityService
             return new DlnaCompatibilityPreparationResult(true, true, "");
         }
 
-        if (!item.IsMediaAvailable)
-        {
-            return new DlnaCompatibilityPreparationResult(false, false, "The media file was not found.");
-        }
-
         var ffmpegPath = new ExternalToolLocator(_configuredFfmpegPath).FindFfmpeg();
         if (string.IsNullOrWhiteSpace(ffmpegPath))
         {
