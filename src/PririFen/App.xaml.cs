@@ -1,11 +1,16 @@
 using System.Windows;
 using PririFen.Services;
+using PririFen.Services.MediaServer;
 using Velopack;
 
 namespace PririFen;
 
 public partial class App : Application
 {
+    private readonly ConfigService _configService = new();
+
+    public DlnaService? DlnaService { get; private set; }
+
     [STAThread]
     private static void Main(string[] args)
     {
@@ -15,14 +20,27 @@ public partial class App : Application
         app.Run();
     }
 
-    protected override void OnStartup(StartupEventArgs e)
+    public Task ApplyDlnaConfigurationAsync(bool applicationStartup = false)
     {
-        var config = new ConfigService().Load();
-        new LanguageService().ApplyLanguage(config.UiLanguage);
+        return DlnaService?.ApplyConfigurationAsync(applicationStartup) ?? Task.CompletedTask;
+    }
 
-        // The issues that bring DlnaService and WebServerService into the build add them here: the DlnaService and
-        // WebServerService properties, ApplyDlnaConfigurationAsync() and ApplyWebServerConfigurationAsync() run with
-        // applicationStartup: true, and both services disposed in OnExit.
+    protected override async void OnStartup(StartupEventArgs e)
+    {
+        var config = _configService.Load();
+        new LanguageService().ApplyLanguage(config.UiLanguage);
         base.OnStartup(e);
+
+        DlnaService = new DlnaService(_configService);
+        await ApplyDlnaConfigurationAsync(applicationStartup: true);
+
+        // The web server issue adds the WebServerService property, ApplyWebServerConfigurationAsync() applied here
+        // with applicationStartup: true, and its disposal in OnExit.
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        DlnaService?.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        base.OnExit(e);
     }
 }
