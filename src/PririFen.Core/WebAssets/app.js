@@ -119,8 +119,9 @@ async function openDetail(objectId, isSeries) {
     const detail = currentDetail = await response.json();
     const id = encodeURIComponent(detail.objectId);
     const action = (key, value) => element("button", { textContent: t(key), onclick: () => updateState(detail.objectId, detail.isSeries, value ?? key) });
-    const facts = [detail.year, detail.genre, detail.runtimeMinutes ? detail.runtimeMinutes + " min" : "", detail.videoQuality, detail.dubbing, detail.subtitles];
-    $("detail").replaceChildren(
+    const facts = [detail.year, detail.genre, detail.runtimeMinutes ? detail.runtimeMinutes + " min" : "", detail.videoQuality,
+        detail.dubbing && `${t("Dubbing")}: ${detail.dubbing}`, detail.subtitles && `${t("Subtitles")}: ${detail.subtitles}`];
+    $("detail").replaceChildren(element("div", {},
         element("button", { textContent: t("Back"), onclick: loadCatalog }),
         detail.hasBackdrop ? element("img", { src: `/api/asset/${id}/backdrop`, className: "backdrop", alt: "" }) : null,
         element("div", { className: "detail" },
@@ -155,7 +156,7 @@ async function openDetail(objectId, isSeries) {
                     element("button", {
                         textContent: episode.isWatched ? t("ResetProgress") : t("MarkWatched"),
                         onclick: () => updateState(episode.objectId, false, episode.isWatched ? "ResetProgress" : "MarkWatched")
-                    })))))));
+                    }))))))));
     show("detail");
 }
 
@@ -171,6 +172,7 @@ async function resume(objectId, title) {
 
 async function play(objectId, title, startSeconds) {
     const id = encodeURIComponent(objectId);
+    saveProgress(true);
     playing = { objectId, startSeconds, audio: "", video: "", preparing: false };
     lastSavedSecond = 0;
     $("playerTitle").textContent = title;
@@ -180,7 +182,10 @@ async function play(objectId, title, startSeconds) {
     show("player");
     setSource();
     const [audio, video, subtitles, chapters, next] = await Promise.all(
-        ["audio", "video", "subtitles", "chapters", "next"].map(async path => (await api("GET", `${path}/${id}`)).json()));
+        ["audio", "video", "subtitles", "chapters", "next"].map(async path => {
+            const response = await api("GET", `${path}/${id}`);
+            return response.status === 204 ? null : response.json();
+        }));
     fillSelect($("audioTracks"), [["", t("AudioTrack")], ...audio.map(track =>
         [track.index, [track.title, track.language, track.codec, track.channels ? track.channels + "ch" : ""].filter(Boolean).join(" · ")])], "");
     fillSelect($("videoTracks"), [["", t("VideoTrack")], ...video.map(track =>
@@ -265,7 +270,7 @@ $("filters").addEventListener("change", readFilters);
 $("filters").addEventListener("submit", readFilters);
 $("previousPage").onclick = () => { request.pageNumber--; loadCatalog(); };
 $("nextPage").onclick = () => { request.pageNumber++; loadCatalog(); };
-$("signOut").onclick = async () => { await api("POST", "logout"); show("login"); };
+$("signOut").onclick = async () => { await api("POST", "logout"); $("userName").textContent = ""; show("login"); };
 $("closePlayer").onclick = () => { saveProgress(true); playing = null; openDetail(currentDetail.objectId, currentDetail.isSeries); };
 $("audioTracks").onchange = () => { playing.audio = $("audioTracks").value; playing.startSeconds = $("video").currentTime; setSource(); };
 $("videoTracks").onchange = () => { playing.video = $("videoTracks").value; playing.startSeconds = $("video").currentTime; setSource(); };
