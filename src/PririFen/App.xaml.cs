@@ -1,6 +1,7 @@
 using System.Windows;
 using PririFen.Services;
 using PririFen.Services.MediaServer;
+using PririFen.Services.WebServer;
 using Velopack;
 
 namespace PririFen;
@@ -10,6 +11,8 @@ public partial class App : Application
     private readonly ConfigService _configService = new();
 
     public DlnaService? DlnaService { get; private set; }
+
+    public WebServerService? WebServerService { get; private set; }
 
     [STAThread]
     private static void Main(string[] args)
@@ -25,6 +28,11 @@ public partial class App : Application
         return DlnaService?.ApplyConfigurationAsync(applicationStartup) ?? Task.CompletedTask;
     }
 
+    public Task ApplyWebServerConfigurationAsync(bool applicationStartup = false)
+    {
+        return WebServerService?.ApplyConfigurationAsync(applicationStartup) ?? Task.CompletedTask;
+    }
+
     protected override async void OnStartup(StartupEventArgs e)
     {
         var config = _configService.Load();
@@ -33,14 +41,14 @@ public partial class App : Application
 
         DlnaService = new DlnaService(_configService);
         await ApplyDlnaConfigurationAsync(applicationStartup: true);
-
-        // The web server issue adds the WebServerService property, ApplyWebServerConfigurationAsync() applied here
-        // with applicationStartup: true, and its disposal in OnExit.
+        WebServerService = new WebServerService(_configService);
+        await ApplyWebServerConfigurationAsync(applicationStartup: true);
     }
 
     protected override void OnExit(ExitEventArgs e)
     {
         DlnaService?.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        WebServerService?.DisposeAsync().AsTask().GetAwaiter().GetResult();
         base.OnExit(e);
     }
 }
