@@ -1,5 +1,6 @@
 using System.Windows;
 using PririFen.Services;
+using PririFen.Services.MediaServer;
 using Velopack;
 
 namespace PririFen;
@@ -15,14 +16,27 @@ public partial class App : Application
         app.Run();
     }
 
-    protected override void OnStartup(StartupEventArgs e)
+    public DlnaService DlnaService { get; } = new(new ConfigService());
+
+    public Task ApplyDlnaConfigurationAsync(bool applicationStartup = false)
+    {
+        return DlnaService.ApplyConfigurationAsync(applicationStartup);
+    }
+
+    protected override async void OnStartup(StartupEventArgs e)
     {
         var config = new ConfigService().Load();
         new LanguageService().ApplyLanguage(config.UiLanguage);
 
-        // The issues that bring DlnaService and WebServerService into the build add them here: the DlnaService and
-        // WebServerService properties, ApplyDlnaConfigurationAsync() and ApplyWebServerConfigurationAsync() run with
-        // applicationStartup: true, and both services disposed in OnExit.
+        // The issue that brings WebServerService into the build adds it here like DlnaService: the WebServerService
+        // property, ApplyWebServerConfigurationAsync() run with applicationStartup: true, and disposed in OnExit.
         base.OnStartup(e);
+        await ApplyDlnaConfigurationAsync(applicationStartup: true);
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        Task.Run(async () => await DlnaService.DisposeAsync()).Wait();
+        base.OnExit(e);
     }
 }

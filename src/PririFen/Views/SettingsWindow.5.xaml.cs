@@ -54,13 +54,4 @@ public partial class SettingsWindow : Window
         string Uuid,
         string Location);
 
-    private class SeriesMetadataRefreshResult
-    {
-        public int UpdatedEpisodes { get; set; }
-        public int DownloadedPosters { get; set; }
-        public int DownloadedSeasonPosters { get; set; }
-        public int DownloadedEpisodeThumbnails { get; set; }
-        public int DownloadedActorPhotos { get; set; }
-    }
-
 }
