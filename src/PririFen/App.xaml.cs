@@ -7,6 +7,10 @@ namespace PririFen;
 
 public partial class App : Application
 {
+    private readonly ConfigService _configService = new();
+
+    public DlnaService? DlnaService { get; private set; }
+
     [STAThread]
     private static void Main(string[] args)
     {
@@ -16,27 +20,27 @@ public partial class App : Application
         app.Run();
     }
 
-    public DlnaService DlnaService { get; } = new(new ConfigService());
-
     public Task ApplyDlnaConfigurationAsync(bool applicationStartup = false)
     {
-        return DlnaService.ApplyConfigurationAsync(applicationStartup);
+        return DlnaService?.ApplyConfigurationAsync(applicationStartup) ?? Task.CompletedTask;
     }
 
     protected override async void OnStartup(StartupEventArgs e)
     {
-        var config = new ConfigService().Load();
+        var config = _configService.Load();
         new LanguageService().ApplyLanguage(config.UiLanguage);
-
-        // The issue that brings WebServerService into the build adds it here like DlnaService: the WebServerService
-        // property, ApplyWebServerConfigurationAsync() run with applicationStartup: true, and disposed in OnExit.
         base.OnStartup(e);
+
+        DlnaService = new DlnaService(_configService);
         await ApplyDlnaConfigurationAsync(applicationStartup: true);
+
+        // The web server issue adds the WebServerService property, ApplyWebServerConfigurationAsync() applied here
+        // with applicationStartup: true, and its disposal in OnExit.
     }
 
     protected override void OnExit(ExitEventArgs e)
     {
-        Task.Run(async () => await DlnaService.DisposeAsync()).Wait();
+        DlnaService?.DisposeAsync().AsTask().GetAwaiter().GetResult();
         base.OnExit(e);
     }
 }

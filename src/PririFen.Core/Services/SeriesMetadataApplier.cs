@@ -1,5 +1,4 @@
 using System.Net.Http;
-using Evrivo;
 using PririFen.Database;
 using PririFen.Models;
 
@@ -402,8 +401,9 @@ public class SeriesMetadataApplier
 
     private static bool ShouldReplaceDescription(string description)
     {
-        // The scanner stores only the file name's language markers as the description.
-        return string.IsNullOrWhiteSpace(KnownMediaTags.AudioSubtitleMarkerRegex().Replace(description, "").Trim(' ', ',', ';'));
+        // The scanner stores a file name's language markers as the description until a real one comes.
+        return string.IsNullOrWhiteSpace(description) ||
+            description.Trim().Equals(FilenameMetadataService.Parse(description).LanguageInfoDescription, StringComparison.OrdinalIgnoreCase);
     }
 
     private static int CountRelativePaths(string relativePaths)
