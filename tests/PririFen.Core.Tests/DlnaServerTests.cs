@@ -264,6 +264,35 @@ public sealed class DlnaServerTests : IClassFixture<DlnaLibraryFixture>, IAsyncL
     }
 
     [NetnsFact]
+    public async Task ItemNeedingConversionIsCastFromItsCompatibleCopyPreparedWithProgress()
+    {
+        var tv = await StartInTvNamespaceAsync(Path.Combine(FindRepositoryRoot(), "stubs", "upnp-tv", "tv.py"));
+        var discovery = new UpnpRendererDiscoveryService(IPAddress.Parse(_service.Status.LocalAddress));
+        var device = (await discovery.DiscoverAsync(TimeSpan.FromSeconds(2))).Single(found => found.FriendlyName == "Stand-in TV");
+        try
+        {
+            Assert.True(_service.TryGetPlaybackResource(LibraryId, _library.Beta.Id, out var resource));
+            Assert.True(DlnaCompatibilityService.RequiresConversion(resource!));
+            var reports = new List<DlnaCompatibilityProgress>();
+
+            var preparation = await _service.PrepareCompatiblePlaybackAsync(resource!, new ListProgress<DlnaCompatibilityProgress>(reports));
+            using var controller = new UpnpRendererController();
+            await controller.PlayAsync(device, preparation.Resource!);
+
+            Assert.Equal((true, false, "video/mp4"), (preparation.IsSuccess, preparation.IsCached, preparation.Resource!.MimeType));
+            Assert.Equal(100, reports.Last().Percent);
+            var length = (await _http.GetByteArrayAsync(preparation.Resource.MediaUrl)).Length;
+            Assert.Equal($"read {length} bytes from {BaseUrl}dlna/compatible/{Uri.EscapeDataString(resource!.ObjectId)}",
+                await ReadLineAsync(tv, line => line.StartsWith("read ")));
+            await controller.StopAsync(device);
+        }
+        finally
+        {
+            Directory.Delete(_library.Files.Path("dlna-cache"), true);
+        }
+    }
+
+    [NetnsFact]
     public async Task ApplyingDisabledConfigStopsServerWithByebyeAndFreesPort()
     {
         const string listener = """
