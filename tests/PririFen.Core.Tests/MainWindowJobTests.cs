@@ -68,6 +68,28 @@ public sealed class MainWindowJobTests : IDisposable
     }
 
     [Fact]
+    public void PlayerProgressIsKeptForResumeAndMarksWatchedAtTheThreshold()
+    {
+        var movie = new MediaItem { Title = "Film", RelativePath = "VR/Film.mkv", VideoMode = "VR180" };
+        var database = CreateDatabase(movie);
+        MediaItem Stored() => database.GetAllMediaItems().Single();
+
+        database.UpdateMediaItemPlaybackProgress(movie.Id, 4, 1000, 90);
+        Assert.Equal((0, false), (Stored().LastPlaybackPositionSeconds, Stored().IsWatched));
+        Assert.NotNull(Stored().LastPlayedDate);
+
+        // A threshold under 50 % counts as 50 %.
+        database.UpdateMediaItemPlaybackProgress(movie.Id, 200, 1000, 10);
+        Assert.Equal((200, false), (Stored().LastPlaybackPositionSeconds, Stored().IsWatched));
+
+        database.UpdateMediaItemPlaybackProgress(movie.Id, 1200, 1000, 90);
+        Assert.Equal((1000, true), (Stored().LastPlaybackPositionSeconds, Stored().IsWatched));
+        database.UpdateMediaItemPlaybackProgress(movie.Id, 30, 1000, 90);
+        Assert.Equal((30, true), (Stored().LastPlaybackPositionSeconds, Stored().IsWatched));
+        Assert.NotNull(Stored().WatchedDate);
+    }
+
+    [Fact]
     public void RemovedItemWithOnlineMetadataLeavesTheLibrary()
     {
         var movie = new MediaItem { Title = "Film", RelativePath = "Filmy/Film.mkv" };
