@@ -100,22 +100,23 @@ public partial class MainWindow : Window
 
     private void PlayMenuItem_Click(object sender, RoutedEventArgs e)
     {
-        // 2D items are played by the integrated player (issue #11); VR items by the VR player.
-        if (MediaItemsDataGrid.SelectedItem is not MediaItemListRow row || row.VideoMode.Equals("2D", StringComparison.OrdinalIgnoreCase))
+        if (MediaItemsDataGrid.SelectedItem is not MediaItemListRow row)
         {
             return;
         }
 
-        var playerWindow = new VrPlayerWindow(
-            Path.Combine(_library!.RootPath, row.RelativePath),
-            row.Title,
-            row.VideoMode,
-            row.Projection,
-            row.StereoLayout,
-            mediaItemId: row.Id,
-            databasePath: _library.DatabasePath,
-            resumePositionSeconds: row.LastPlaybackPositionSeconds,
-            durationSeconds: row.DurationSeconds);
+        Window playerWindow = row.VideoMode.Equals("2D", StringComparison.OrdinalIgnoreCase)
+            ? new VlcPlayerWindow(row, _library!.RootPath, _library.DatabasePath)
+            : new VrPlayerWindow(
+                Path.Combine(_library!.RootPath, row.RelativePath),
+                row.Title,
+                row.VideoMode,
+                row.Projection,
+                row.StereoLayout,
+                mediaItemId: row.Id,
+                databasePath: _library.DatabasePath,
+                resumePositionSeconds: row.LastPlaybackPositionSeconds,
+                durationSeconds: row.DurationSeconds);
         playerWindow.Closed += (_, _) => LoadLibrary(_library);
         playerWindow.Show();
     }
