@@ -1,7 +1,6 @@
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using Evrivo;
 using PririFen.Config;
 using PririFen.Database;
 using PririFen.Models;
@@ -466,27 +465,6 @@ public partial class SettingsWindow : Window
     private static bool TitlesMatch(string? left, string? right)
     {
         return !string.IsNullOrWhiteSpace(left) && NormalizeDuplicateText(left) == NormalizeDuplicateText(right ?? "");
-    }
-
-    private static int CountRelativePaths(string relativePaths)
-    {
-        return relativePaths.Split('|', StringSplitOptions.RemoveEmptyEntries).Length;
-    }
-
-    private static string MakeSafeFileName(string value)
-    {
-        foreach (char invalidCharacter in Path.GetInvalidFileNameChars())
-        {
-            value = value.Replace(invalidCharacter, '_');
-        }
-
-        return string.IsNullOrWhiteSpace(value) ? "actor" : value.Trim();
-    }
-
-    // The scanner fills an empty description with the audio/subtitle markers of the file name; online text replaces them.
-    private static bool ShouldReplaceDescription(string description)
-    {
-        return string.IsNullOrWhiteSpace(KnownMediaTags.AudioSubtitleMarkerRegex().Replace(description, "").Trim(' ', ',', ';'));
     }
 
     private IEnumerable<string> LoadDlnaCategories(MediaLibraryConfig library)
