@@ -29,16 +29,33 @@ public partial class MainWindow : Window
             menuItem.Header = T((string)menuItem.Tag);
         }
 
+        SettingsButton.Content = T("Main.Settings");
+
         var config = new ConfigService().Load();
+        LoadLibraries(config);
+        if (config.CheckForUpdatesOnStartup)
+        {
+            Loaded += async (_, _) => await CheckForUpdatesAsync(config);
+        }
+    }
+
+    private void LoadLibraries(AppConfig config)
+    {
         var libraries = config.Libraries
             .Where(library => library.IsEnabled && !string.IsNullOrWhiteSpace(library.RootPath))
             .ToList();
         LibraryComboBox.ItemsSource = libraries;
         LibraryComboBox.Visibility = libraries.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
         LibraryComboBox.SelectedIndex = libraries.Count > 0 ? 0 : -1;
-        if (config.CheckForUpdatesOnStartup)
+    }
+
+    private void SettingsButton_Click(object sender, RoutedEventArgs e)
+    {
+        var window = new SettingsWindow { Owner = this };
+        window.ShowDialog();
+        if (window.HasChanges)
         {
-            Loaded += async (_, _) => await CheckForUpdatesAsync(config);
+            LoadLibraries(new ConfigService().Load());
         }
     }
 
