@@ -7,15 +7,10 @@ public class MediaItemListRow
     public string RelativePath { get; set; } = "";
     public string Category { get; set; } = "";
     public string Genre { get; set; } = "";
-    public string MediaType { get; set; } = "Movie";
-    public string SeriesTitle { get; set; } = "";
     public int? SeasonNumber { get; set; }
     public int? EpisodeNumber { get; set; }
     public string EpisodeTitle { get; set; } = "";
     public string SeriesDescription { get; set; } = "";
-    public string SeasonTitle { get; set; } = "";
-    public string SeasonDescription { get; set; } = "";
-    public string SeasonPosterRelativePath { get; set; } = "";
     public string Description { get; set; } = "";
     public string Notes { get; set; } = "";
     public string Country { get; set; } = "";
@@ -26,7 +21,6 @@ public class MediaItemListRow
     public string Dubbing { get; set; } = "";
     public string Subtitles { get; set; } = "";
     public int TmdbId { get; set; }
-    public int TvmazeId { get; set; }
     public string ImdbId { get; set; } = "";
     public string OriginalTitle { get; set; } = "";
     public string OriginalLanguage { get; set; } = "";
@@ -40,7 +34,6 @@ public class MediaItemListRow
     public int Rating { get; set; }
     public bool IsFavorite { get; set; }
     public bool IsWatched { get; set; }
-    public DateTime? WatchedDate { get; set; }
     public int VideoWidth { get; set; }
     public int VideoHeight { get; set; }
     public string VideoQuality { get; set; } = "";
@@ -56,25 +49,9 @@ public class MediaItemListRow
     public string StereoLayout { get; set; } = "None";
     public long VideoBitRate { get; set; }
     public long OverallBitRate { get; set; }
-    public long FileSize { get; set; }
-    public DateTime AddedDate { get; set; } = DateTime.Now;
     public int LastPlaybackPositionSeconds { get; set; }
-    public DateTime? LastPlayedDate { get; set; }
-    public bool HasPortableMetadata { get; set; }
-    public string PortableMetadataSyncStatus { get; set; } = "NotChecked";
-    public DateTime? PortableMetadataLastCheckedDate { get; set; }
-    public DateTime? PortableMetadataLastReadDate { get; set; }
-    public DateTime? PortableMetadataLastWriteDate { get; set; }
-    public int PortableMetadataSchemaVersion { get; set; }
-    public int PortableMetadataRevision { get; set; }
-    public string PortableMetadataFileFingerprint { get; set; } = "";
-    public string PortableMetadataSyncedFingerprint { get; set; } = "";
-    public string PortableMetadataLastError { get; set; } = "";
-    public string FileHashSha256 { get; set; } = "";
-    public DateTime? FileHashLastCheckedDate { get; set; }
     public string BackdropRelativePath { get; set; } = "";
     public string LogoRelativePath { get; set; } = "";
-    public string SmiMetadataJson { get; set; } = "";
 
     public List<MediaItemListRow> SeriesEpisodes { get; set; } = [];
 
@@ -102,15 +79,10 @@ public class MediaItemListRow
             RelativePath = item.RelativePath,
             Category = item.Category,
             Genre = item.Genre,
-            MediaType = item.MediaType,
-            SeriesTitle = item.SeriesTitle,
             SeasonNumber = item.SeasonNumber,
             EpisodeNumber = item.EpisodeNumber,
             EpisodeTitle = item.EpisodeTitle,
             SeriesDescription = item.SeriesDescription,
-            SeasonTitle = item.SeasonTitle,
-            SeasonDescription = item.SeasonDescription,
-            SeasonPosterRelativePath = item.SeasonPosterRelativePath,
             Description = item.Description,
             Notes = item.Notes,
             Country = item.Country,
@@ -121,7 +93,6 @@ public class MediaItemListRow
             Dubbing = item.Dubbing,
             Subtitles = item.Subtitles,
             TmdbId = item.TmdbId,
-            TvmazeId = item.TvmazeId,
             ImdbId = item.ImdbId,
             OriginalTitle = item.OriginalTitle,
             OriginalLanguage = item.OriginalLanguage,
@@ -135,7 +106,6 @@ public class MediaItemListRow
             Rating = item.Rating,
             IsFavorite = item.IsFavorite,
             IsWatched = item.IsWatched,
-            WatchedDate = item.WatchedDate,
             VideoWidth = item.VideoWidth,
             VideoHeight = item.VideoHeight,
             VideoQuality = item.VideoQuality,
@@ -151,25 +121,9 @@ public class MediaItemListRow
             StereoLayout = item.StereoLayout,
             VideoBitRate = item.VideoBitRate,
             OverallBitRate = item.OverallBitRate,
-            FileSize = item.FileSize,
-            AddedDate = item.AddedDate,
             LastPlaybackPositionSeconds = item.LastPlaybackPositionSeconds,
-            LastPlayedDate = item.LastPlayedDate,
-            HasPortableMetadata = item.HasPortableMetadata,
-            PortableMetadataSyncStatus = item.PortableMetadataSyncStatus,
-            PortableMetadataLastCheckedDate = item.PortableMetadataLastCheckedDate,
-            PortableMetadataLastReadDate = item.PortableMetadataLastReadDate,
-            PortableMetadataLastWriteDate = item.PortableMetadataLastWriteDate,
-            PortableMetadataSchemaVersion = item.PortableMetadataSchemaVersion,
-            PortableMetadataRevision = item.PortableMetadataRevision,
-            PortableMetadataFileFingerprint = item.PortableMetadataFileFingerprint,
-            PortableMetadataSyncedFingerprint = item.PortableMetadataSyncedFingerprint,
-            PortableMetadataLastError = item.PortableMetadataLastError,
-            FileHashSha256 = item.FileHashSha256,
-            FileHashLastCheckedDate = item.FileHashLastCheckedDate,
             BackdropRelativePath = item.BackdropRelativePath,
-            LogoRelativePath = item.LogoRelativePath,
-            SmiMetadataJson = item.SmiMetadataJson
+            LogoRelativePath = item.LogoRelativePath
         };
     }
 
