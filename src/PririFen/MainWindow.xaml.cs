@@ -155,15 +155,7 @@ public partial class MainWindow : Window
         }
 
         var isFavorite = !items.All(item => item.IsFavorite);
-        var database = new DatabaseService(_library!.DatabasePath);
-        if (items.Count == 1)
-        {
-            database.UpdateMediaItemFavoriteState(items[0].Id, isFavorite);
-        }
-        else
-        {
-            database.UpdateMediaItemsFavoriteState(items.Select(item => item.Id), isFavorite);
-        }
+        new DatabaseService(_library!.DatabasePath).UpdateMediaItemsFavoriteState(items.Select(item => item.Id), isFavorite);
 
         LoadLibrary(_library);
     }
@@ -177,15 +169,7 @@ public partial class MainWindow : Window
         }
 
         var isWatched = !items.All(item => item.IsWatched);
-        var database = new DatabaseService(_library!.DatabasePath);
-        if (items.Count == 1)
-        {
-            database.UpdateMediaItemWatchState(items[0].Id, isWatched, isWatched ? DateTime.Now : null);
-        }
-        else
-        {
-            database.UpdateMediaItemsWatchState(items.Select(item => item.Id), isWatched, isWatched ? DateTime.Now : null);
-        }
+        new DatabaseService(_library!.DatabasePath).UpdateMediaItemsWatchState(items.Select(item => item.Id), isWatched, isWatched ? DateTime.Now : null);
 
         LoadLibrary(_library);
     }
