@@ -128,7 +128,6 @@ public partial class SettingsWindow : Window
 
     private void SaveLibrariesButton_Click(object sender, RoutedEventArgs e)
     {
-        LibraryDataGrid.CommitEdit(DataGridEditingUnit.Row, true);
         SaveLibrarySettingsFromForm();
     }
 
