@@ -1,10 +1,10 @@
 #!/usr/bin/env python3
 """Stand-in for a UPnP/DLNA media renderer (a smart TV) that PririFen discovers and casts to.
 
-Answers SSDP M-SEARCH for MediaRenderer:1 (and ssdp:all, upnp:rootdevice, its services), serves its device
-description with AVTransport, RenderingControl and ConnectionManager, and carries out SetAVTransportURI, Play, Pause,
-Stop, Seek, GetTransportInfo, GetPositionInfo, GetVolume and SetVolume with a real state: the position advances while
-playing, and Play reads the stream it was given over HTTP, as a TV does (it prints what it read).
+Answers SSDP M-SEARCH for MediaRenderer:1 and ssdp:all, serves its device description with AVTransport,
+RenderingControl and ConnectionManager, and carries out SetAVTransportURI, Play, Pause, Stop, Seek, GetTransportInfo,
+GetPositionInfo, GetVolume and SetVolume with a real state: the position advances while playing, and Play reads the
+stream it was given over HTTP, as a TV does (it prints what it read). Only what PririFen reads is answered.
 Run it where SSDP multicast may go, e.g. in a network namespace: stubs/upnp-tv/netns.sh shows how.
 Usage: python3 tv.py [http-port]   (default 49152)
 """
@@ -26,7 +26,7 @@ DEVICE_TYPE = "urn:schemas-upnp-org:device:MediaRenderer:1"
 SERVICES = {
     "AVTransport": ["SetAVTransportURI", "Play", "Pause", "Stop", "Seek", "GetTransportInfo", "GetPositionInfo"],
     "RenderingControl": ["GetVolume", "SetVolume"],
-    "ConnectionManager": ["GetProtocolInfo"],
+    "ConnectionManager": [],
 }
 
 
@@ -57,7 +57,7 @@ class Renderer:
 
     def __init__(self):
         self.lock = threading.Lock()
-        self.uri, self.metadata, self.duration = "", "", 0.0
+        self.uri, self.duration = "", 0.0
         self.state, self.volume = "NO_MEDIA_PRESENT", 20
         self.offset, self.started = 0.0, None
 
@@ -89,10 +89,9 @@ class Renderer:
     def act(self, action, args):
         with self.lock:
             if action == "SetAVTransportURI":
-                self.uri, self.metadata = args.get("CurrentURI", ""), args.get("CurrentURIMetaData", "")
-                self.duration = 0.0
+                self.uri, self.duration = args.get("CurrentURI", ""), 0.0
                 try:
-                    res = ET.fromstring(self.metadata).find(".//{urn:schemas-upnp-org:metadata-1-0/DIDL-Lite/}res")
+                    res = ET.fromstring(args.get("CurrentURIMetaData", "")).find(".//{urn:schemas-upnp-org:metadata-1-0/DIDL-Lite/}res")
                     self.duration = parse_time(res.get("duration", "")) if res is not None else 0.0
                 except (ET.ParseError, ValueError):
                     pass
@@ -130,13 +129,10 @@ class Renderer:
                 return {}
             if action == "GetTransportInfo":
                 self.finish_if_ended()
-                return {"CurrentTransportState": self.state, "CurrentTransportStatus": "OK", "CurrentSpeed": "1"}
+                return {"CurrentTransportState": self.state}
             if action == "GetPositionInfo":
                 self.finish_if_ended()
-                position = format_time(self.position())
-                return {"Track": "1" if self.uri else "0", "TrackDuration": format_time(self.duration),
-                        "TrackMetaData": self.metadata, "TrackURI": self.uri, "RelTime": position,
-                        "AbsTime": position, "RelCount": "2147483647", "AbsCount": "2147483647"}
+                return {"TrackDuration": format_time(self.duration), "RelTime": format_time(self.position())}
             if action == "GetVolume":
                 return {"CurrentVolume": str(self.volume)}
             if action == "SetVolume":
@@ -148,8 +144,6 @@ class Renderer:
                     raise UpnpError(402, "Invalid args")
                 self.volume = volume
                 return {}
-            if action == "GetProtocolInfo":
-                return {"Source": "", "Sink": "http-get:*:video/mp4:*,http-get:*:video/x-matroska:*,http-get:*:text/srt:*"}
             raise UpnpError(401, "Invalid action")
 
     def finish_if_ended(self):
@@ -162,19 +156,12 @@ RENDERER = Renderer()
 
 def description():
     services = "".join(
-        "<service><serviceType>%s</serviceType><serviceId>urn:upnp-org:serviceId:%s</serviceId>"
-        "<SCPDURL>/%s.xml</SCPDURL><controlURL>/control/%s</controlURL><eventSubURL>/event/%s</eventSubURL></service>"
-        % (service_type(name), name, name, name, name) for name in SERVICES)
+        "<service><serviceType>%s</serviceType><controlURL>/control/%s</controlURL></service>"
+        % (service_type(name), name) for name in SERVICES)
     return ('<?xml version="1.0"?><root xmlns="urn:schemas-upnp-org:device-1-0"><specVersion><major>1</major>'
             "<minor>0</minor></specVersion><device><deviceType>%s</deviceType><friendlyName>Stand-in TV</friendlyName>"
             "<manufacturer>PririFen stubs</manufacturer><modelName>upnp-tv</modelName><UDN>%s</UDN>"
             "<serviceList>%s</serviceList></device></root>" % (DEVICE_TYPE, UDN, services))
-
-
-def scpd(name):
-    actions = "".join("<action><name>%s</name></action>" % action for action in SERVICES[name])
-    return ('<?xml version="1.0"?><scpd xmlns="urn:schemas-upnp-org:service-1-0"><specVersion><major>1</major>'
-            "<minor>0</minor></specVersion><actionList>%s</actionList></scpd>" % actions)
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -192,11 +179,8 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(data)
 
     def do_GET(self):
-        name = self.path.strip("/").removesuffix(".xml")
         if self.path == "/description.xml":
             self.send(200, description())
-        elif name in SERVICES:
-            self.send(200, scpd(name))
         else:
             self.send(404, "Not found", "text/plain")
 
@@ -225,25 +209,22 @@ class Handler(BaseHTTPRequestHandler):
 
 
 def answer_searches(listener):
-    targets = ["upnp:rootdevice", UDN, DEVICE_TYPE] + [service_type(name) for name in SERVICES]
     while True:
         data, sender = listener.recvfrom(4096)
         message = data.decode("utf-8", "replace")
         headers = {line.partition(":")[0].strip().upper(): line.partition(":")[2].strip() for line in message.split("\r\n")[1:]}
-        if not message.startswith("M-SEARCH") or "ssdp:discover" not in headers.get("MAN", ""):
+        if (not message.startswith("M-SEARCH") or "ssdp:discover" not in headers.get("MAN", "")
+                or headers.get("ST") not in ("ssdp:all", DEVICE_TYPE)):
             continue
-        search_target = headers.get("ST", "")
         # The address this TV is reached at from the searcher's network.
         probe = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
         probe.connect(sender)
         address = probe.getsockname()[0]
         probe.close()
-        for target in targets:
-            if search_target in ("ssdp:all", target):
-                response = ("HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=1800\r\nEXT:\r\n"
-                            "LOCATION: http://%s:%d/description.xml\r\nSERVER: Linux UPnP/1.0 stand-in-tv/1.0\r\n"
-                            "ST: %s\r\nUSN: %s\r\n\r\n" % (address, HTTP_PORT, target, UDN if target == UDN else UDN + "::" + target))
-                listener.sendto(response.encode("ascii"), sender)
+        response = ("HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=1800\r\nEXT:\r\n"
+                    "LOCATION: http://%s:%d/description.xml\r\nSERVER: Linux UPnP/1.0 stand-in-tv/1.0\r\n"
+                    "ST: %s\r\nUSN: %s::%s\r\n\r\n" % (address, HTTP_PORT, DEVICE_TYPE, UDN, DEVICE_TYPE))
+        listener.sendto(response.encode("ascii"), sender)
 
 
 if __name__ == "__main__":
