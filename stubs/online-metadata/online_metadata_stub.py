@@ -120,7 +120,7 @@ class Handler(BaseHTTPRequestHandler):
 
     def page(self, records, fields):
         results = [{field: record.get(field) for field in fields} for record in records]
-        return {"page": 1, "results": results, "total_pages": 1, "total_results": len(results)}
+        return {"results": results}
 
     def appended(self, record):
         requested = set(self.query.get("append_to_response", "").split(","))
@@ -134,14 +134,14 @@ class Handler(BaseHTTPRequestHandler):
         allowed = None if languages is None else {None if language == "null" else language for language in languages.split(",")}
         kept = {kind: [image for image in images if allowed is None or image["iso_639_1"] in allowed]
                 for kind, images in record.get("images", {}).items()}
-        return {"id": record["id"], "posters": [], "backdrops": [], "logos": [], **kept}
+        return {"posters": [], "backdrops": [], "logos": [], **kept}
 
     # TVmaze: /tvmaze/...
     def tvmaze(self, parts):
         shows = DATA["tvmaze_shows"]
         match parts:
             case ["search", "shows"]:
-                return 200, [{"score": 1.0, "show": self.show(show)} for show in shows if matches(self.query.get("q", ""), show["name"])]
+                return 200, [{"show": self.show(show)} for show in shows if matches(self.query.get("q", ""), show["name"])]
             case ["shows", show_id] if show := find(shows, show_id):
                 return 200, self.show(show)
             case ["shows", show_id, "episodes"] if show := find(shows, show_id):
@@ -170,9 +170,9 @@ class Handler(BaseHTTPRequestHandler):
             movie = find(movies, self.query["i"], "imdbID")
             return 200, movie or {"Response": "False", "Error": "Incorrect IMDb ID."}
         year = self.query.get("y")
-        found = [{key: movie[key] for key in ("Title", "Year", "imdbID", "Type", "Poster")} for movie in movies
+        found = [{key: movie[key] for key in ("Title", "Year", "imdbID", "Poster")} for movie in movies
                  if matches(self.query.get("s", ""), movie["Title"]) and (year is None or movie["Year"] == year)]
-        return 200, ({"Search": found, "totalResults": str(len(found)), "Response": "True"} if found
+        return 200, ({"Search": found} if found
                      else {"Response": "False", "Error": "Movie not found!"})
 
     def omdb_movie(self, movie):
@@ -184,8 +184,7 @@ class Handler(BaseHTTPRequestHandler):
             "Director": names(person for person in credits.get("crew", []) if person["job"] == "Director"),
             "Actors": names(credits.get("cast", [])[:3]), "Plot": movie["overview"],
             "Country": names(movie.get("production_countries", [])), "Production": names(movie.get("production_companies", [])),
-            "Poster": f"{self.base}/images{movie['poster_path']}", "imdbRating": str(movie["vote_average"]),
-            "imdbID": movie["imdb_id"], "Type": "movie", "Response": "True",
+            "Poster": f"{self.base}/images{movie['poster_path']}", "imdbID": movie["imdb_id"],
         }
 
 
