@@ -43,7 +43,7 @@ function fillSelect(select, options, selected) {
 }
 
 function artwork(url, hasArtwork, className) {
-    return hasArtwork ? element("img", { src: url, className, loading: "lazy", alt: "" }) : element("div", { className: className + " empty" });
+    return hasArtwork ? element("img", { src: url, className, loading: "lazy", alt: "" }) : element("div", { className });
 }
 
 function progressBar(percent) {
@@ -118,7 +118,7 @@ async function openDetail(objectId, isSeries) {
     }
     const detail = currentDetail = await response.json();
     const id = encodeURIComponent(detail.objectId);
-    const action = (key, value) => element("button", { textContent: t(key), onclick: () => updateState(detail.objectId, detail.isSeries, value ?? key) });
+    const action = key => element("button", { textContent: t(key), onclick: () => updateState(detail.objectId, detail.isSeries, key) });
     const facts = [detail.year, detail.genre, detail.runtimeMinutes ? detail.runtimeMinutes + " min" : "", detail.videoQuality,
         detail.dubbing && `${t("Dubbing")}: ${detail.dubbing}`, detail.subtitles && `${t("Subtitles")}: ${detail.subtitles}`];
     $("detail").replaceChildren(element("div", {},
@@ -141,7 +141,7 @@ async function openDetail(objectId, isSeries) {
                 element("div", { className: "actors" }, ...detail.actorPhotos.map(actor => element("figure", {},
                     element("img", { src: `/api/asset/${id}/actor?index=${actor.index}`, alt: "" }),
                     element("figcaption", { textContent: actor.name })))))),
-        ...detail.seasons.map(season => element("section", { className: "season" },
+        ...detail.seasons.map(season => element("section", {},
             element("h3", { textContent: [t("Season", season.seasonNumber), season.title].filter(Boolean).join(" – ") }),
             ...season.episodes.map(episode => element("div", { className: "episode" + (episode.isWatched ? " watched" : "") },
                 artwork(`/api/asset/${encodeURIComponent(episode.objectId)}/thumbnail`, episode.hasArtwork, "thumbnail"),
