@@ -86,8 +86,6 @@ public sealed class DlnaCompatibilityService
             }
 
             File.Move(temporaryPath, status.Path, true);
-            progress?.Report(new DlnaCompatibilityProgress(100));
-            return new DlnaCompatibilityPreparationResult(true, false, "");
         }
         finally
         {
@@ -96,6 +94,10 @@ public sealed class DlnaCompatibilityService
             File.Delete(temporaryPath);
             File.Delete(progressPath);
         }
+
+        // Reported once the progress loop has stopped, so no late share of the duration follows it.
+        progress?.Report(new DlnaCompatibilityProgress(100));
+        return new DlnaCompatibilityPreparationResult(true, false, "");
     }
 
     private static DlnaCompatibilityStatus GetStatus(MediaCatalogItem item, int? audioStreamIndex, int? videoStreamIndex)
