@@ -10,8 +10,8 @@ namespace PririFen.Services;
 /// </summary>
 public sealed class EvrivoPortableMetadataService
 {
-    public const string MetadataAttachmentName = "evrivo-metadata.json";
-    public const int CurrentSchemaVersion = 1;
+    private const string MetadataAttachmentName = "evrivo-metadata.json";
+    private const int CurrentSchemaVersion = 1;
 
     private static readonly TimeSpan ToolTimeout = TimeSpan.FromMinutes(5);
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web) { WriteIndented = true };

@@ -5,7 +5,6 @@ public enum EvrivoMetadataSyncStatus
     NotChecked,
     Missing,
     InSync,
-    FileChanged,
     Error
 }
 
