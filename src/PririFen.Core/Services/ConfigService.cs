@@ -30,8 +30,6 @@ public class ConfigService
             changed = true;
         }
 
-        config.Dlna ??= new DlnaConfig();
-        config.WebServer ??= new WebServerConfig();
         if (string.IsNullOrWhiteSpace(config.Dlna.DeviceUuid))
         {
             config.Dlna.DeviceUuid = Guid.NewGuid().ToString();

@@ -41,8 +41,6 @@ public sealed class LanguageService
 
     public IReadOnlyDictionary<string, string> LoadTranslations(string language, IEnumerable<string> keys)
     {
-        ArgumentNullException.ThrowIfNull(keys);
-
         var translations = GetTranslations(NormalizeLanguage(language));
         var result = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var key in keys)
@@ -77,11 +75,7 @@ public sealed class LanguageService
         var assembly = typeof(LanguageService).Assembly;
         var suffix = $".Languages.{language}.json";
         var resourceName = assembly.GetManifestResourceNames()
-            .FirstOrDefault(name => name.EndsWith(suffix, StringComparison.OrdinalIgnoreCase));
-        if (resourceName is null)
-        {
-            return new Dictionary<string, string>(StringComparer.Ordinal);
-        }
+            .First(name => name.EndsWith(suffix, StringComparison.OrdinalIgnoreCase));
 
         using var stream = assembly.GetManifestResourceStream(resourceName)!;
         return JsonSerializer.Deserialize<Dictionary<string, string>>(stream)
