@@ -17,7 +17,7 @@ public class BlackBarDetectionServiceTests
         var none = await service.DetectAsync(fullFrame, 2);
 
         Assert.Equal(new BlackBarDetectionService.BlackBarCrop(320, 180, 0, 30, 320, 240), crop);
-        Assert.Equal("320x180+0+30", crop!.VlcGeometry);
+        Assert.Equal("0+30+0+30", crop!.VlcGeometry);
         Assert.Null(none);
     }
 }

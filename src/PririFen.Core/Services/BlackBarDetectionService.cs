@@ -217,9 +217,9 @@ public sealed partial class BlackBarDetectionService
         }
 
         /// <summary>
-        /// Gets the VLC geometry form used while inside VLC's full frame.
+        /// Gets VLC's border form (left+top+right+bottom): libvlc 3.x reads WxH+X+Y with W and H as the right and bottom edges.
         /// </summary>
-        public string VlcGeometry => $"{Width}x{Height}+{X}+{Y}";
+        public string VlcGeometry => $"{X}+{Y}+{SourceWidth - Width - X}+{SourceHeight - Height - Y}";
 
         /// <summary>
         /// Tests whether two crop measurements describe the same picture extent.

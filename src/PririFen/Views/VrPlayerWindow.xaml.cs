@@ -939,6 +939,8 @@ public partial class VrPlayerWindow : Window
                     window.chrome.webview.postMessage(`saveProgress:${Math.round(video.currentTime || 0)}:${Math.round(video.duration || 0)}`);
                 }
 
+                window.savePlaybackProgress = savePlaybackProgress;
+
                 function markWatched() {
                     if (!window.chrome?.webview) {
                         return;
