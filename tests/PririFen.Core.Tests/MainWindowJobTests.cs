@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using Microsoft.Data.Sqlite;
 using PririFen.Database;
 using PririFen.Models;
 using PririFen.Services;
@@ -26,25 +27,60 @@ public sealed class MainWindowJobTests : IDisposable
             Genre = "Komedie",
             TmdbId = 77,
             PosterUrl = images.Url("poster.jpg"),
-            ActorPhotos = [new OnlineActorInfo { Name = "Jan Novák", ProfileUrl = images.Url("actor.jpg") }],
+            ActorPhotos =
+            [
+                new OnlineActorInfo { Name = "Jan Novák", ProfileUrl = images.Url("actor.jpg") },
+                new OnlineActorInfo { Name = "Bez Fotky" },
+                new OnlineActorInfo { Name = "Eva Malá", ProfileUrl = images.Url("actor2.jpg") }
+            ],
+            BackdropUrl = images.Url("backdrop.jpg"),
+            LogoUrl = images.Url("logo.png"),
             Seasons = [new OnlineSeriesSeason { SeasonNumber = 1, Title = "Řada 1", PosterUrl = images.Url("season.jpg") }],
             Episodes =
             [
                 new OnlineSeriesEpisode { SeasonNumber = 1, EpisodeNumber = 1, Title = "Pilot", Description = "Začátek", ThumbnailUrl = images.Url("thumb.jpg") },
                 new OnlineSeriesEpisode { SeasonNumber = 1, EpisodeNumber = 2, Title = "Druhý", Description = "Pokračování" }
-            ]
+            ],
+            MetadataBundle = new OnlineMetadataBundle
+            {
+                Snapshots =
+                {
+                    new OnlineMetadataSnapshot { Provider = "TMDb", EntityType = "Series", ProviderEntityId = "77", RawJson = "{}" },
+                    new OnlineMetadataSnapshot { Provider = "TMDb", EntityType = "Season", ProviderEntityId = "77:1", SeasonNumber = 1, RawJson = "{}" },
+                    new OnlineMetadataSnapshot { Provider = "TMDb", EntityType = "Season", ProviderEntityId = "77:2", SeasonNumber = 2, RawJson = "{}" },
+                    new OnlineMetadataSnapshot { Provider = "TMDb", EntityType = "Episode", ProviderEntityId = "1002", SeasonNumber = 1, EpisodeNumber = 2, RawJson = "{}" }
+                }
+            }
         };
 
         var result = await new SeriesMetadataApplier(_root).ApplySeriesMetadataAsync(database, GetEpisodes(database), details);
 
-        Assert.Equal((2, 1, 1, 1, 1), (result.UpdatedEpisodes, result.DownloadedPosters, result.DownloadedSeasonPosters, result.DownloadedEpisodeThumbnails, result.DownloadedActorPhotos));
+        Assert.Equal((2, 1, 1, 1, 2), (result.UpdatedEpisodes, result.DownloadedPosters, result.DownloadedSeasonPosters, result.DownloadedEpisodeThumbnails, result.DownloadedActorPhotos));
         var stored = GetEpisodes(database);
         Assert.Equal(("Pilot", "Začátek", "O seriálu", "Řada 1", "Komedie", 77), (stored[0].EpisodeTitle, stored[0].Description, stored[0].SeriesDescription, stored[0].SeasonTitle, stored[0].Genre, stored[0].TmdbId));
         Assert.Equal(("Druhý", "Vlastní popis", "Drama"), (stored[1].EpisodeTitle, stored[1].Description, stored[1].Genre));
         // The series poster stays on its episode when that episode's online thumbnail is saved after it.
         Assert.All(
-            new[] { stored[0].PosterRelativePath, stored[0].ThumbnailRelativePath, stored[1].SeasonPosterRelativePath, stored[1].ActorPhotoRelativePaths },
+            new[] { stored[0].PosterRelativePath, stored[0].ThumbnailRelativePath, stored[1].SeasonPosterRelativePath, stored[1].BackdropRelativePath, stored[1].LogoRelativePath },
             path => Assert.True(File.Exists(Path.Combine(_root, path)), path));
+        Assert.Equal((stored[1].BackdropRelativePath, stored[1].LogoRelativePath), (stored[0].BackdropRelativePath, stored[0].LogoRelativePath));
+        Assert.EndsWith(".png", stored[0].LogoRelativePath);
+        // The actor without a photo keeps his slot, so that photos stay beside their actors' names.
+        Assert.Equal([true, false, true], stored[1].ActorPhotoRelativePaths.Split('|').Select(path => File.Exists(Path.Combine(_root, path))));
+
+        // The series snapshot is linked to every episode, a season's to its episodes, an episode's to that episode.
+        using var connection = new SqliteConnection($"Data Source={Path.Combine(_root, "database.sqlite")}");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT s.ProviderEntityId, l.MediaItemId FROM OnlineMetadataSnapshots s JOIN OnlineMetadataMediaLinks l ON l.SnapshotId = s.Id";
+        using var reader = command.ExecuteReader();
+        var links = new List<string>();
+        while (reader.Read())
+        {
+            links.Add($"{reader.GetString(0)}>E{stored.Single(episode => episode.Id == reader.GetString(1)).EpisodeNumber}");
+        }
+
+        Assert.Equal(["1002>E2", "77:1>E1", "77:1>E2", "77>E1", "77>E2"], links.Order());
     }
 
     [Fact]

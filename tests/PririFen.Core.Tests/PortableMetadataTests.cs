@@ -70,14 +70,14 @@ public sealed class PortableMetadataTests : IDisposable
         var attachments = identification.RootElement.GetProperty("attachments").EnumerateArray()
             .Select(attachment => attachment.GetProperty("file_name").GetString() + " " + attachment.GetProperty("content_type").GetString());
         Assert.Equal(
-            ["evrivo-metadata.json application/json", "cover.jpg image/jpeg", "evrivo-actor-01.jpg image/jpeg", "evrivo-actor-02.png image/png"],
+            ["evrivo-metadata.json application/json", "cover.jpg image/jpeg", "evrivo-actor-01.jpg image/jpeg", "evrivo-actor-03.png image/png"],
             attachments);
         var saved = _database.GetAllMediaItems().Single();
         Assert.Equal((true, "InSync", 1), (saved.HasPortableMetadata, saved.PortableMetadataSyncStatus, saved.PortableMetadataRevision));
         var embedded = await new EvrivoPortableMetadataService().ReadAsync(_episodePath, MkvToolNixPath);
         Assert.NotNull(embedded);
         Assert.Equal(("episode", "Navstevnici", 1, 2), (embedded.MediaType, embedded.Series!.Title, embedded.Series.SeasonNumber, embedded.Series.EpisodeNumber));
-        Assert.Equal(["Jiri Bartoska", "Josef Abrham", "Dana Vavrova"], embedded.Cast.Select(person => person.Name));
+        Assert.Equal(["Jiri Bartoska:evrivo-actor-01.jpg", "Josef Abrham:", "Dana Vavrova:evrivo-actor-03.png"], embedded.Cast.Select(person => $"{person.Name}:{person.PhotoAttachment}"));
         Assert.Equal("tt0123456", embedded.ExternalIds["imdb"]);
 
         var rewritten = await new EvrivoPortableMetadataService().WriteAsync(episode, _episodePath, _root, _database, MkvToolNixPath);
@@ -131,7 +131,7 @@ public sealed class PortableMetadataTests : IDisposable
         Assert.Equal(("Navstevnici S01E02", "Pilot", "Komedie, Drama", "Jiri Bartoska, Josef Abrham, Dana Vavrova", "tt0123456"), (restored.Title, restored.EpisodeTitle, restored.Genre, restored.Actors, restored.ImdbId));
         Assert.Equal((true, "InSync", 1), (restored.HasPortableMetadata, restored.PortableMetadataSyncStatus, restored.PortableMetadataRevision));
         Assert.True(File.Exists(Path.Combine(_root, restored.PosterRelativePath)));
-        Assert.Equal(2, restored.ActorPhotoRelativePaths.Split('|').Count(path => File.Exists(Path.Combine(_root, path))));
+        Assert.Equal([true, false, true], restored.ActorPhotoRelativePaths.Split('|').Select(path => File.Exists(Path.Combine(_root, path))));
         var plain = report.Items.Single(item => item.Status == PortableMetadataRecoveryItemStatus.NoMetadata);
         Assert.Equal((PortableMetadataRecoverySource.None, Path.Combine("media", "Filmy", "Pelisky (1999).mkv")), (plain.Source, plain.RelativePath));
     }
@@ -195,7 +195,8 @@ public sealed class PortableMetadataTests : IDisposable
             EpisodeNumber = isEpisode ? 2 : null,
             EpisodeTitle = isEpisode ? "Pilot" : "",
             PosterRelativePath = CreateImage("posters", "poster.jpg"),
-            ActorPhotoRelativePaths = CreateImage("people", "actor-1.jpg") + "|" + CreateImage("people", "actor-2.png"),
+            // The second actor has no photo: his slot stays empty.
+            ActorPhotoRelativePaths = CreateImage("people", "actor-1.jpg") + "||" + CreateImage("people", "actor-3.png"),
             FileSize = new FileInfo(filePath).Length
         };
         _database.InitializeDatabase();

@@ -112,7 +112,12 @@ public sealed class WebServerTests : IAsyncLifetime
         }
         var pelisky = AddItem("Pelíšky", "Filmy", year: 1999, genre: "Komedie", quality: "1080p", dubbing: "CZ");
         pelisky.PosterRelativePath = "posters/pelisky.jpg";
-        File.WriteAllBytes(_files.Path("library/posters/pelisky.jpg"), [0xFF, 0xD8, 0xFF, 0xD9]);
+        pelisky.Actors = "Bohuslav Čáp, Jiří Kodet, Emília Vášáryová";
+        pelisky.ActorPhotoRelativePaths = "people/cap.jpg||people/vasaryova.jpg";
+        foreach (var image in new[] { "posters/pelisky.jpg", "people/cap.jpg", "people/vasaryova.jpg" })
+        {
+            File.WriteAllBytes(_files.Path("library/" + image), [0xFF, 0xD8, 0xFF, 0xD9]);
+        }
         var vesnicko = AddItem("Vesničko má středisková", "Filmy", year: 1985, genre: "Komedie, Drama", quality: "720p", subtitles: "CZ");
         var pilot = AddEpisode("Hospoda", 1, 1);
         AddEpisode("Hospoda", 1, 2);
@@ -145,6 +150,8 @@ public sealed class WebServerTests : IAsyncLifetime
         Assert.True((bool)card["hasArtwork"]!);
         var artwork = await client.GetAsync($"api/artwork/{Uri.EscapeDataString((string)card["artworkObjectId"]!)}");
         Assert.Equal(("image/jpeg", 4), (artwork.Content.Headers.ContentType!.MediaType, (await artwork.Content.ReadAsByteArrayAsync()).Length));
+        // The actor without a photo keeps his slot, so each photo stays under its own actor.
+        Assert.Equal(["0:Bohuslav Čáp", "2:Emília Vášáryová"], (await DetailAsync(client, pelisky))["actorPhotos"]!.AsArray().Select(actor => $"{actor!["index"]}:{actor["name"]}"));
 
         var series = (await BrowseAsync(client, new { category = "Seriály" }))["items"]![0]!;
         Assert.Equal((true, 2, 3), ((bool)series["isSeries"]!, (int)series["seasonCount"]!, (int)series["episodeCount"]!));

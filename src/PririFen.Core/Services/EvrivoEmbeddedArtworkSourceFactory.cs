@@ -63,7 +63,7 @@ public sealed class EvrivoEmbeddedArtworkSourceFactory
 
         var actorPhotos = item.ActorPhotoRelativePaths.Split(
             '|',
-            StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            StringSplitOptions.TrimEntries);
         var actorCount = Math.Min(Math.Min(actorPhotos.Length, metadata.Cast.Count), MaximumActorPhotos);
         for (var index = 0; index < actorCount; index++)
         {
@@ -77,7 +77,7 @@ public sealed class EvrivoEmbeddedArtworkSourceFactory
                 MatroskaAttachmentRole.ActorPhoto,
                 out var actorSource))
             {
-                break;
+                continue;
             }
 
             metadata.Cast[index].PhotoAttachment = actorSource.AttachmentName;

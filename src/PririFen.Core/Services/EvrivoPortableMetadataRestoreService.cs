@@ -107,7 +107,6 @@ public sealed class EvrivoPortableMetadataRestoreService
         var actorPhotoNames = metadata.Cast
             .OrderBy(person => person.Order)
             .Select(person => person.PhotoAttachment)
-            .TakeWhile(name => !string.IsNullOrWhiteSpace(name))
             .ToList();
         actorPhotoNames.ForEach(name => Request(name, "people"));
 
@@ -133,11 +132,12 @@ public sealed class EvrivoPortableMetadataRestoreService
             item.LogoRelativePath = GetRelativePath(metadata.Artwork.LogoAttachment);
         }
 
-        var actorPhotoPaths = actorPhotoNames.TakeWhile(extractedNames.Contains).Select(GetRelativePath).ToList();
-        if (actorPhotoPaths.Count > 0)
+        // An actor without a photo keeps an empty slot, so that photos stay beside their actors' names.
+        var actorPhotoPaths = actorPhotoNames.Select(name => extractedNames.Contains(name) ? GetRelativePath(name) : "").ToList();
+        result.ActorPhotosRestored = actorPhotoPaths.Count(path => path != "");
+        if (result.ActorPhotosRestored > 0)
         {
             item.ActorPhotoRelativePaths = string.Join("|", actorPhotoPaths);
-            result.ActorPhotosRestored = actorPhotoPaths.Count;
         }
     }
 }

@@ -95,6 +95,8 @@ public class OnlineActorInfo
 {
     public string Name { get; set; } = "";
     public string ProfileUrl { get; set; } = "";
+
+    public override string ToString() => Name;
 }
 
 public class OnlinePosterImage

@@ -55,6 +55,19 @@ public class SeriesMetadataApplier
         result.DownloadedPosters = await DownloadSeriesPosterAsync(databaseService, episodes, details);
         result.DownloadedSeasonPosters = await DownloadSeasonPostersAsync(databaseService, episodes, seasonLookup);
         result.DownloadedEpisodeThumbnails = await DownloadEpisodeThumbnailsAsync(databaseService, episodes, episodeLookup);
+        await DownloadSeriesAdditionalArtworkAsync(databaseService, episodes, details);
+
+        foreach (OnlineMetadataSnapshot snapshot in details.MetadataBundle.Snapshots)
+        {
+            // The series snapshot belongs to every episode, a season's to that season's episodes, an episode's to that episode.
+            snapshot.LinkedMediaItemIds = episodes
+                .Where(episode => (snapshot.SeasonNumber is null || episode.SeasonNumber == snapshot.SeasonNumber) &&
+                    (snapshot.EpisodeNumber is null || episode.EpisodeNumber == snapshot.EpisodeNumber))
+                .Select(episode => episode.Id)
+                .ToList();
+        }
+
+        databaseService.SaveOnlineMetadata(details.MetadataBundle);
 
         return result;
     }
@@ -211,11 +224,11 @@ public class SeriesMetadataApplier
         OnlineSeriesDetails details)
     {
         List<OnlineActorInfo> actors = details.ActorPhotos
-            .Where(actor => !string.IsNullOrWhiteSpace(actor.Name) && !string.IsNullOrWhiteSpace(actor.ProfileUrl))
+            .Where(actor => !string.IsNullOrWhiteSpace(actor.Name))
             .Take(6)
             .ToList();
 
-        if (actors.Count == 0)
+        if (actors.All(actor => string.IsNullOrWhiteSpace(actor.ProfileUrl)))
         {
             return "";
         }
@@ -232,6 +245,12 @@ public class SeriesMetadataApplier
         for (int index = 0; index < actors.Count; index++)
         {
             OnlineActorInfo actor = actors[index];
+            // An actor without a photo keeps an empty slot, so that photos stay beside their actors' names.
+            relativePaths.Add("");
+            if (string.IsNullOrWhiteSpace(actor.ProfileUrl))
+            {
+                continue;
+            }
 
             try
             {
@@ -247,7 +266,7 @@ public class SeriesMetadataApplier
                     FileShare.None);
 
                 await sourceStream.CopyToAsync(targetStream);
-                relativePaths.Add(Path.GetRelativePath(_libraryRoot, destinationPath));
+                relativePaths[index] = Path.GetRelativePath(_libraryRoot, destinationPath);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or HttpRequestException or NotSupportedException)
             {
@@ -255,7 +274,7 @@ public class SeriesMetadataApplier
             }
         }
 
-        return string.Join("|", relativePaths);
+        return relativePaths.Any(path => path != "") ? string.Join("|", relativePaths) : "";
     }
 
     private async Task<int> DownloadSeriesPosterAsync(
@@ -291,6 +310,53 @@ public class SeriesMetadataApplier
         owner.PosterRelativePath = relativePath;
 
         return 1;
+    }
+
+    private async Task DownloadSeriesAdditionalArtworkAsync(
+        DatabaseService databaseService,
+        List<MediaItem> episodes,
+        OnlineSeriesDetails details)
+    {
+        string backdropRelativePath = await DownloadSeriesArtworkAsync(episodes.First(), details.BackdropUrl, "backdrops", "backdrop");
+        string logoRelativePath = await DownloadSeriesArtworkAsync(episodes.First(), details.LogoUrl, "logos", "logo");
+        if (backdropRelativePath == "" && logoRelativePath == "")
+        {
+            return;
+        }
+
+        foreach (MediaItem episode in episodes)
+        {
+            episode.BackdropRelativePath = backdropRelativePath == "" ? episode.BackdropRelativePath : backdropRelativePath;
+            episode.LogoRelativePath = logoRelativePath == "" ? episode.LogoRelativePath : logoRelativePath;
+            databaseService.UpdateMediaItemAdditionalArtwork(episode.Id, episode.BackdropRelativePath, episode.LogoRelativePath);
+        }
+    }
+
+    private async Task<string> DownloadSeriesArtworkAsync(MediaItem owner, string artworkUrl, string directoryName, string fileRole)
+    {
+        if (string.IsNullOrWhiteSpace(artworkUrl))
+        {
+            return "";
+        }
+
+        string artworkDirectory = Path.Combine(_libraryRoot, directoryName);
+        Directory.CreateDirectory(artworkDirectory);
+
+        // Embedded artwork takes its type from the extension: TMDb logos are PNG.
+        string extension = Path.GetExtension(new Uri(artworkUrl).AbsolutePath).Equals(".png", StringComparison.OrdinalIgnoreCase) ? ".png" : ".jpg";
+        string version = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+        string destinationPath = Path.Combine(artworkDirectory, $"{owner.Id}-series-{fileRole}-{version}{extension}");
+
+        using HttpClient httpClient = new();
+        await using Stream sourceStream = await httpClient.GetStreamAsync(artworkUrl);
+        await using FileStream targetStream = new(
+            destinationPath,
+            FileMode.CreateNew,
+            FileAccess.Write,
+            FileShare.None);
+
+        await sourceStream.CopyToAsync(targetStream);
+        return Path.GetRelativePath(_libraryRoot, destinationPath);
     }
 
     private async Task<int> DownloadSeasonPostersAsync(

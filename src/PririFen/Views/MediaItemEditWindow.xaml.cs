@@ -571,6 +571,7 @@ public partial class MediaItemEditWindow : Window
             var actor = actors[index];
             if (string.IsNullOrWhiteSpace(actor.ProfileUrl))
             {
+                relativePaths.Add("");
                 continue;
             }
 
@@ -1028,7 +1029,7 @@ public partial class MediaItemEditWindow : Window
             .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .ToList();
         var relativePaths = _actorPhotoRelativePaths
-            .Split('|', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Split('|', StringSplitOptions.TrimEntries)
             .ToList();
         var photos = new List<ActorPhotoViewModel>();
 

@@ -305,7 +305,7 @@ public sealed class MediaCatalogService : IMediaCatalogService
         var actorPhotoPaths = mediaItem.ActorPhotoRelativePaths
             .Split(
                 '|',
-                StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                StringSplitOptions.TrimEntries)
             .Select(relativePath =>
             {
                 MediaResourceResolver.TryResolvePath(
