@@ -32,6 +32,8 @@ public sealed class BatchOperationQueueTests : IDisposable
         var mp4 = AddItem("Filmy/Pelisky.mp4", "Filmy", "-f", "lavfi", "-i", "testsrc=size=160x90:rate=10:duration=2", "-f", "lavfi", "-i", "sine=duration=2", "-c:v", "libx264", "-preset", "ultrafast", "-pix_fmt", "yuv420p", "-c:a", "aac");
         var avi = AddItem("Filmy/Samotari.avi", "Filmy", "-f", "lavfi", "-i", "testsrc=size=160x90:rate=10:duration=2", "-f", "lavfi", "-i", "sine=duration=2", "-c:v", "mpeg4", "-c:a", "mp3");
         AddItem("Filmy/Kolja.mkv", "Filmy", "-f", "lavfi", "-i", "testsrc=size=160x90:rate=10:duration=1", "-c:v", "mpeg4");
+        var srt = _files.Text("echo.srt", "1\n00:00:00,000 --> 00:00:01,000\nAhoj\n");
+        var withSubtitle = AddItem("Filmy/Echo.mp4", "Filmy", "-f", "lavfi", "-i", "testsrc=size=160x90:rate=10:duration=2", "-i", srt, "-c:v", "libx264", "-preset", "ultrafast", "-pix_fmt", "yuv420p", "-c:s", "mov_text");
         File.WriteAllText(_files.Path("library/Filmy/Broken.avi"), "not a video");
         _database.AddMediaItem(new MediaItem { Title = "Broken", RelativePath = Path.Combine("Filmy", "Broken.avi"), Category = "Filmy" });
         _database.AddMediaItem(new MediaItem { Title = "Jiná kategorie", RelativePath = Path.Combine("Videa", "Jine.mp4"), Category = "Videa" });
@@ -44,10 +46,9 @@ public sealed class BatchOperationQueueTests : IDisposable
         await queue.Start();
 
         Assert.Equal(BatchOperationState.Completed, job.State);
-        Assert.Equal([1, 2, 1], new[] { BatchOperationReportStatus.Skipped, BatchOperationReportStatus.Converted, BatchOperationReportStatus.Failed }
+        Assert.Equal([1, 2, 2], new[] { BatchOperationReportStatus.Skipped, BatchOperationReportStatus.Converted, BatchOperationReportStatus.Failed }
             .Select(status => job.ReportEntries.Count(entry => entry.Status == status)));
-        var broken = job.ReportEntries.Single(entry => entry.Status == BatchOperationReportStatus.Failed);
-        Assert.Equal("BatchQueue.Remux.MkvmergeFailed", broken.MessageKey);
+        var broken = job.ReportEntries.Single(entry => entry.MessageKey == "BatchQueue.Remux.MkvmergeFailed");
         Assert.NotEmpty(broken.Diagnostic);
         Assert.False(File.Exists(broken.TargetPath));
 
@@ -60,6 +61,15 @@ public sealed class BatchOperationQueueTests : IDisposable
             Assert.False(File.Exists(source));
             Assert.True(File.Exists(Path.Combine(_library.RootPath, RemuxOriginalFileService.QuarantineDirectoryName, "Filmy", Path.GetFileName(source))));
         }
+
+        // mkvmerge drops the MP4 timed-text subtitle: verification notices it and leaves the original as it was.
+        var lostSubtitle = job.ReportEntries.Single(entry => entry.SourcePath == withSubtitle);
+        Assert.Equal(("BatchQueue.Remux.VerifyTracksDiffer", "video, subtitle -> video"), (lostSubtitle.MessageKey, lostSubtitle.Diagnostic));
+        Assert.True(File.Exists(withSubtitle) && !File.Exists(lostSubtitle.TargetPath));
+        Assert.Equal(Path.Combine("Filmy", "Echo.mp4"), items["Echo"].RelativePath);
+
+        // A later scan adds nothing from the quarantine folder.
+        Assert.Equal(0, new MediaScannerService(_library.RootPath, _database, "ffmpeg", null, "").Scan().AddedItems);
     }
 
     [Fact]

@@ -167,7 +167,12 @@ public sealed class PortableMetadataTests : IDisposable
         Assert.Contains("not a Matroska file", writeState.Error);
         Assert.Equal("Error", _database.GetAllMediaItems().Single().PortableMetadataSyncStatus);
 
+        // A file mkvmerge cannot open is recorded the same way, with mkvmerge's error line, so a write loop goes on.
         File.Delete(_moviePath);
+        var missingState = await new EvrivoPortableMetadataService().WriteAsync(movie, _moviePath, _root, _database, MkvToolNixPath);
+        Assert.Equal(EvrivoMetadataSyncStatus.Error, missingState.Status);
+        Assert.StartsWith($"The file '{_moviePath}' could not be opened", missingState.Error);
+
         var report = await new PortableMetadataRecoveryService(_root, _database, FfmpegPath, [], _root).RecoverAsync();
 
         Assert.Equal(PortableMetadataRecoveryItemStatus.MissingFile, report.Items.Single(item => item.RelativePath == movie.RelativePath).Status);

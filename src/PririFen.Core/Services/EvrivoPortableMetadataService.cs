@@ -75,6 +75,12 @@ public sealed class EvrivoPortableMetadataService
                 state.Error = GetError(result);
             }
         }
+        catch (InvalidOperationException exception)
+        {
+            // mkvmerge cannot read the file (missing or damaged): recorded as a failed write, as a file that is no MKV is.
+            state.Status = EvrivoMetadataSyncStatus.Error;
+            state.Error = exception.Message;
+        }
         finally
         {
             File.Delete(metadataPath);
@@ -255,12 +261,14 @@ public sealed class EvrivoPortableMetadataService
         CancellationToken cancellationToken)
     {
         var result = await _processRunner.RunAsync(FindTool(mkvToolNixPath, "mkvmerge"), ["-J", filePath], ToolTimeout, cancellationToken);
+        using var document = JsonDocument.Parse(result.StandardOutput);
         if (!result.IsSuccess)
         {
-            throw new InvalidOperationException(GetError(result));
+            // mkvmerge -J prints its errors inside the JSON on standard output.
+            throw new InvalidOperationException(string.Join(" ", document.RootElement.GetProperty("errors").EnumerateArray()
+                .Select(error => error.GetString()?.Trim())));
         }
 
-        using var document = JsonDocument.Parse(result.StandardOutput);
         return document.RootElement.TryGetProperty("attachments", out var attachments)
             ? attachments.EnumerateArray()
                 .Select(attachment => new MatroskaAttachment(

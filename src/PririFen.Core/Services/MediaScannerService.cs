@@ -441,7 +441,8 @@ public class MediaScannerService
             if (directoryName.Equals("posters", StringComparison.OrdinalIgnoreCase)
                 || directoryName.Equals("thumbnails", StringComparison.OrdinalIgnoreCase)
                 || directoryName.Equals("people", StringComparison.OrdinalIgnoreCase)
-                || directoryName.Equals("dlna-cache", StringComparison.OrdinalIgnoreCase))
+                || directoryName.Equals("dlna-cache", StringComparison.OrdinalIgnoreCase)
+                || directoryName.Equals(RemuxOriginalFileService.QuarantineDirectoryName, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }

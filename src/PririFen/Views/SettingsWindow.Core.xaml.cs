@@ -273,11 +273,48 @@ public partial class SettingsWindow : Window
 
     private void BatchOperationQueue_JobChanged(object? sender, BatchOperationJob job)
     {
+        // The state at this notification: only the job's last one carries Completed, so the question comes once.
+        BatchOperationState state = job.State;
         Dispatcher.BeginInvoke(() =>
         {
             HasChanges |= job.State == BatchOperationState.Completed;
             RefreshBatchJobs();
+            if (state == BatchOperationState.Completed)
+            {
+                AskToQuarantineOriginals(job);
+            }
         });
+    }
+
+    private void AskToQuarantineOriginals(BatchOperationJob job)
+    {
+        List<BatchOperationReportEntry> awaiting = job.ReportEntries
+            .Where(entry => entry.MessageKey == "BatchQueue.Remux.OriginalAwaitingDecision")
+            .ToList();
+        if (awaiting.Count == 0 ||
+            AppMessageBox.Show(
+                this,
+                Format("Settings.Batch.MoveOriginalsConfirmation", awaiting.Count),
+                T("BatchQueue.Operation.Remux"),
+                MessageBoxButton.YesNo,
+                MessageBoxImage.Question) != MessageBoxResult.Yes)
+        {
+            return;
+        }
+
+        RemuxOriginalFileService originalFileService = new();
+        foreach (BatchOperationReportEntry entry in awaiting)
+        {
+            try
+            {
+                originalFileService.MoveToQuarantine(entry.SourcePath, job.LibraryRoot);
+                entry.MessageKey = "BatchQueue.Remux.OriginalQuarantined";
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
+            {
+                AddStatusMessage(exception.Message);
+            }
+        }
     }
 
     private void RefreshBatchJobs()

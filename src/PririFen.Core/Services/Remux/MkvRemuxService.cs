@@ -98,17 +98,16 @@ public sealed class MkvRemuxService
             return ("BatchQueue.Remux.VerifyUnreadable", target.StandardOutput.Trim());
         }
 
-        var source = await _processRunner.RunAsync(_mkvmergePath, ["-J", sourcePath], ToolTimeout, cancellationToken);
-        using var sourceDocument = JsonDocument.Parse(source.StandardOutput);
         using var targetDocument = JsonDocument.Parse(target.StandardOutput);
-        var sourceTracks = GetTrackTypes(sourceDocument.RootElement);
-        var targetTracks = GetTrackTypes(targetDocument.RootElement);
+        var sourceMetadata = await _videoMetadataService.ReadMetadataAsync(sourcePath, cancellationToken);
+        var sourceTracks = GetStreamTypes(sourceMetadata);
+        var targetTracks = GetStreamTypes(await _videoMetadataService.ReadMetadataAsync(targetPath, cancellationToken));
         if (sourceTracks != targetTracks)
         {
             return ("BatchQueue.Remux.VerifyTracksDiffer", sourceTracks + " -> " + targetTracks);
         }
 
-        var sourceDuration = (await _videoMetadataService.ReadMetadataAsync(sourcePath, cancellationToken))?.DurationSeconds ?? 0;
+        var sourceDuration = sourceMetadata?.DurationSeconds ?? 0;
         var targetDuration = targetDocument.RootElement.GetProperty("container").GetProperty("properties")
             .TryGetProperty("duration", out var duration) ? duration.GetInt64() / 1_000_000_000d : 0;
         if (Math.Abs(sourceDuration - targetDuration) > 1)
@@ -132,9 +131,9 @@ public sealed class MkvRemuxService
         return (null, "");
     }
 
-    private static string GetTrackTypes(JsonElement identification)
+    // ffprobe, not mkvmerge: mkvmerge does not read MP4 timed-text subtitles (mov_text), so it misses them on both sides.
+    private static string GetStreamTypes(VideoTechnicalMetadata? metadata)
     {
-        return string.Join(", ", identification.GetProperty("tracks").EnumerateArray()
-            .Select(track => track.GetProperty("type").GetString()));
+        return string.Join(", ", metadata?.Streams.Select(stream => stream.Type) ?? []);
     }
 }
