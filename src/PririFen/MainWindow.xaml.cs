@@ -67,9 +67,17 @@ public partial class MainWindow : Window
     private void LoadLibrary(MediaLibraryConfig? library)
     {
         _library = library;
-        MediaItemsDataGrid.ItemsSource = library is not null && File.Exists(library.DatabasePath)
-            ? MediaItemListRow.CreateRows(new DatabaseService(library.DatabasePath).GetAllMediaItems())
-            : null;
+        try
+        {
+            MediaItemsDataGrid.ItemsSource = library is not null && File.Exists(library.DatabasePath)
+                ? MediaItemListRow.CreateRows(new DatabaseService(library.DatabasePath).GetAllMediaItems())
+                : null;
+        }
+        catch (Microsoft.Data.Sqlite.SqliteException)
+        {
+            // A database file that was never prepared (maintenance leaves it empty): the library shows empty, as in Settings.
+            MediaItemsDataGrid.ItemsSource = null;
+        }
     }
 
     private void EditMenuItem_Click(object sender, RoutedEventArgs e)

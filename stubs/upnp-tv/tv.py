@@ -4,12 +4,14 @@
 Answers SSDP M-SEARCH for MediaRenderer:1 and ssdp:all, serves its device description with AVTransport,
 RenderingControl and ConnectionManager, and carries out SetAVTransportURI, Play, Pause, Stop, Seek, GetTransportInfo,
 GetPositionInfo, GetVolume and SetVolume with a real state: the position advances while playing, and Play reads the
-stream it was given over HTTP, as a TV does (it prints what it read). Only what PririFen reads is answered.
+stream it was given over HTTP, as a TV does (it prints what it read), taking the track's duration from that stream
+with ffprobe; a seek past the end is refused. Only what PririFen reads is answered.
 Run it where SSDP multicast may go, e.g. in a network namespace: stubs/upnp-tv/netns.sh shows how.
 Usage: python3 tv.py [http-port]   (default 49152)
 """
 import socket
 import struct
+import subprocess
 import sys
 import threading
 import time
@@ -67,7 +69,16 @@ class Renderer:
         return self.offset + time.monotonic() - self.started
 
     def fetch(self, uri):
-        """Reads the stream as a TV does; playback starts when the first bytes arrive."""
+        """Reads the stream as a TV does, its duration first; playback starts when the first bytes arrive."""
+        probe = subprocess.run(["ffprobe", "-v", "error", "-show_entries", "format=duration", "-of", "csv=p=0", uri],
+                               capture_output=True, text=True)
+        try:
+            duration = float(probe.stdout)
+        except ValueError:  # ffprobe could not tell ("N/A" or nothing)
+            duration = 0.0
+        with self.lock:
+            if self.uri == uri:
+                self.duration = duration
         total = 0
         try:
             with urllib.request.urlopen(uri, timeout=10) as response:
@@ -90,11 +101,6 @@ class Renderer:
         with self.lock:
             if action == "SetAVTransportURI":
                 self.uri, self.duration = args.get("CurrentURI", ""), 0.0
-                try:
-                    res = ET.fromstring(args.get("CurrentURIMetaData", "")).find(".//{urn:schemas-upnp-org:metadata-1-0/DIDL-Lite/}res")
-                    self.duration = parse_time(res.get("duration", "")) if res is not None else 0.0
-                except (ET.ParseError, ValueError):
-                    pass
                 self.state, self.offset, self.started = "STOPPED", 0.0, None
                 return {}
             if action == "Play":
@@ -123,6 +129,8 @@ class Renderer:
                 try:
                     target = parse_time(args.get("Target", ""))
                 except ValueError:
+                    raise UpnpError(711, "Illegal seek target")
+                if target > self.duration > 0:
                     raise UpnpError(711, "Illegal seek target")
                 self.offset = target
                 self.started = time.monotonic() if self.state == "PLAYING" else None

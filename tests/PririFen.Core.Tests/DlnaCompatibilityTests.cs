@@ -11,9 +11,9 @@ public sealed class DlnaCompatibilityTests : IDisposable
     public void Dispose() => _files.Dispose();
 
     [Fact]
-    public async Task MkvWithH264AacIsRemuxedIntoCurrentCopyUntilSourceChanges()
+    public async Task MkvWithH264AacIsRemuxedIntoACopyThatIsThenReused()
     {
-        var source = _files.Ffmpeg("-f", "lavfi", "-i", DlnaLibraryFixture.Picture, "-f", "lavfi", "-i", DlnaLibraryFixture.Sound, "-c:v", "libx264", "-c:a", "aac", "movie.mkv");
+        _files.Ffmpeg("-f", "lavfi", "-i", DlnaLibraryFixture.Picture, "-f", "lavfi", "-i", DlnaLibraryFixture.Sound, "-c:v", "libx264", "-c:a", "aac", "movie.mkv");
         var item = CreateItem("movie.mkv", "h264", "aac");
         Assert.True(DlnaCompatibilityService.HasPreferredCompatibleTracks(item));
         Assert.True(DlnaCompatibilityService.RequiresConversion(new DlnaPlaybackResource(item.ObjectId, "Film", "", "video/x-matroska", "h264", "aac", "MKV/WebM", 160, 120, 1, true)));
@@ -27,8 +27,6 @@ public sealed class DlnaCompatibilityTests : IDisposable
         Assert.Equal(("h264", "aac", 1), (metadata.VideoCodec, metadata.AudioCodec, metadata.DurationSeconds));
 
         Assert.True((await service.PrepareAsync(item, null)).IsCached);
-        File.SetLastWriteTimeUtc(source, DateTime.UtcNow.AddMinutes(1));
-        Assert.False(DlnaCompatibilityService.GetStatus(item).Exists);
     }
 
     [Fact]

@@ -34,7 +34,9 @@ public sealed class DlnaLibraryFixture : IDisposable
 
     public DlnaLibraryFixture()
     {
-        var alpha = Files.Ffmpeg("-f", "lavfi", "-i", Picture, "-f", "lavfi", "-i", Sound, "-c:v", "libx264", "-c:a", "aac", "Filmy/alpha.mp4");
+        // Ten seconds, so that a renderer can seek inside it.
+        var alpha = Files.Ffmpeg("-f", "lavfi", "-i", Picture.Replace("duration=1", "duration=10"), "-f", "lavfi", "-i", "sine=duration=10",
+            "-c:v", "libx264", "-c:a", "aac", "Filmy/alpha.mp4");
         Files.Ffmpeg("-f", "lavfi", "-i", Picture, "-f", "lavfi", "-i", Sound, "-c:v", "mpeg4", "-c:a", "mp2", "Filmy/beta.mkv");
         File.Copy(alpha, Files.Path("Filmy/gamma.mp4"));
         File.Copy(alpha, Files.Path("Serialy/pilot.mp4"));
@@ -171,7 +173,7 @@ public sealed class DlnaServerTests : IClassFixture<DlnaLibraryFixture>, IAsyncL
         var alpha = items.First();
         var resources = alpha.Elements().Where(element => element.Name.LocalName == "res").ToList();
         Assert.Equal(alphaId, alpha.Attribute("id")!.Value);
-        Assert.Equal((BaseUrl + "dlna/media/" + alphaId, "0:00:01.000", "160x120"),
+        Assert.Equal((BaseUrl + "dlna/media/" + alphaId, "0:00:10.000", "160x120"),
             (resources[0].Value, resources[0].Attribute("duration")!.Value, resources[0].Attribute("resolution")!.Value));
         Assert.Equal(BaseUrl + "dlna/subtitle/" + alphaId + "/0.srt", resources.Single(res => res.Attribute("protocolInfo")!.Value.Contains("text/srt")).Value);
         Assert.Equal(BaseUrl + "dlna/artwork/" + alphaId, Value(alpha, "albumArtURI"));
@@ -245,14 +247,16 @@ public sealed class DlnaServerTests : IClassFixture<DlnaLibraryFixture>, IAsyncL
             await ReadLineAsync(tv, line => line.StartsWith("read ")));
         await Task.Delay(1200);
         var playing = await controller.GetPlaybackStateAsync(device);
-        Assert.Equal("PLAYING", playing.TransportState);
+        // The TV reads the duration from the stream it plays.
+        Assert.Equal(("PLAYING", TimeSpan.FromSeconds(10)), (playing.TransportState, playing.Duration));
         Assert.True(playing.Position >= TimeSpan.FromSeconds(1));
 
         await controller.PauseAsync(device);
-        await controller.SeekAsync(device, TimeSpan.FromSeconds(30));
+        await controller.SeekAsync(device, TimeSpan.FromSeconds(5));
         var paused = await controller.GetPlaybackStateAsync(device);
         Assert.Equal("PAUSED_PLAYBACK", paused.TransportState);
-        Assert.InRange(paused.Position, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(32));
+        Assert.InRange(paused.Position, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(7));
+        Assert.Equal(711, (await Assert.ThrowsAsync<UpnpRendererActionException>(() => controller.SeekAsync(device, TimeSpan.FromSeconds(30)))).ErrorCode);
 
         await controller.ResumeAsync(device);
         Assert.Equal("PLAYING", (await controller.GetPlaybackStateAsync(device)).TransportState);

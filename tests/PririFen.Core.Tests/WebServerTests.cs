@@ -206,6 +206,10 @@ public sealed class WebServerTests : IAsyncLifetime
         Assert.Equal(("Ready", 100d), ((string)status["state"]!, (double)status["percent"]!));
         var compatible = await client.GetAsync($"api/stream/{ObjectId(film)}");
         Assert.Equal((HttpStatusCode.OK, "video/mp4"), (compatible.StatusCode, compatible.Content.Headers.ContentType!.MediaType));
+
+        // A file written after its copy was made (embedded metadata, say) keeps playing from that copy.
+        File.SetLastWriteTimeUtc(_files.Path("library/Filmy/Film.mkv"), DateTime.UtcNow.AddMinutes(1));
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"api/stream/{ObjectId(film)}")).StatusCode);
     }
 
     [Fact]

@@ -105,8 +105,7 @@ public sealed class DlnaCompatibilityService
         var key = $"{item.MediaItem.RelativePath}|video:{videoStreamIndex?.ToString(CultureInfo.InvariantCulture) ?? "auto"}|audio:{audioStreamIndex?.ToString(CultureInfo.InvariantCulture) ?? "auto"}";
         var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key)))[..24].ToLowerInvariant();
         var path = Path.Combine(item.LibraryRoot, CacheDirectoryName, hash + ".mp4");
-        var exists = item.IsMediaAvailable && File.Exists(path)
-            && File.GetLastWriteTimeUtc(path) >= File.GetLastWriteTimeUtc(item.MediaPath);
+        var exists = item.IsMediaAvailable && File.Exists(path);
         return new DlnaCompatibilityStatus(exists, path);
     }
 
