@@ -288,24 +288,8 @@ public class SeriesMetadataApplier
             return 0;
         }
 
-        string postersDirectory = Path.Combine(_libraryRoot, "posters");
-        Directory.CreateDirectory(postersDirectory);
-
         MediaItem owner = episodes.First();
-        string version = DateTime.Now.ToString("yyyyMMddHHmmssfff");
-        string destinationPath = Path.Combine(postersDirectory, $"{owner.Id}-series-{version}.jpg");
-
-        using HttpClient httpClient = new();
-        await using Stream sourceStream = await httpClient.GetStreamAsync(details.PosterUrl);
-        await using FileStream targetStream = new(
-            destinationPath,
-            FileMode.CreateNew,
-            FileAccess.Write,
-            FileShare.None);
-
-        await sourceStream.CopyToAsync(targetStream);
-
-        string relativePath = Path.GetRelativePath(_libraryRoot, destinationPath);
+        string relativePath = await DownloadSeriesArtworkAsync(owner, details.PosterUrl, "posters", "poster");
         databaseService.UpdateMediaItemArtwork(owner.Id, relativePath, owner.ThumbnailRelativePath);
         owner.PosterRelativePath = relativePath;
 
