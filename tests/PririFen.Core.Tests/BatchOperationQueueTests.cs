@@ -29,7 +29,7 @@ public sealed class BatchOperationQueueTests : IDisposable
     [Fact]
     public async Task RemuxJobConvertsCategoryToMkvSkipsMkvAndReportsBrokenFile()
     {
-        var mp4 = AddItem("Filmy/Pelisky.mp4", "Filmy", "-f", "lavfi", "-i", "testsrc=size=160x90:rate=10:duration=2", "-f", "lavfi", "-i", "sine=duration=2", "-c:v", "libx264", "-preset", "ultrafast", "-pix_fmt", "yuv420p", "-c:a", "aac");
+        var mp4 = AddItem("Filmy/Pelisky.mp4", "Filmy", "-f", "lavfi", "-i", "testsrc=size=160x90:rate=10:duration=2", "-f", "lavfi", "-i", "sine=duration=2", "-c:v", "libx264", "-preset", "ultrafast", "-pix_fmt", "yuv420p", "-c:a", "aac", "-timecode", "01:00:00:00");
         var avi = AddItem("Filmy/Samotari.avi", "Filmy", "-f", "lavfi", "-i", "testsrc=size=160x90:rate=10:duration=2", "-f", "lavfi", "-i", "sine=duration=2", "-c:v", "mpeg4", "-c:a", "mp3");
         AddItem("Filmy/Kolja.mkv", "Filmy", "-f", "lavfi", "-i", "testsrc=size=160x90:rate=10:duration=1", "-c:v", "mpeg4");
         var srt = _files.Text("echo.srt", "1\n00:00:00,000 --> 00:00:01,000\nAhoj\n");
@@ -38,7 +38,8 @@ public sealed class BatchOperationQueueTests : IDisposable
         _database.AddMediaItem(new MediaItem { Title = "Broken", RelativePath = Path.Combine("Filmy", "Broken.avi"), Category = "Filmy" });
         _database.AddMediaItem(new MediaItem { Title = "Jiná kategorie", RelativePath = Path.Combine("Videa", "Jine.mp4"), Category = "Videa" });
         var metadata = new VideoMetadataService("ffmpeg");
-        var sourceStreams = new[] { mp4, avi }.Select(path => Streams(metadata.ReadMetadata(path))).ToList();
+        // The MP4's timecode (data) track cannot go into MKV; its video and audio must.
+        var sourceStreams = new[] { mp4, avi }.Select(path => Streams(metadata.ReadMetadata(path)).Where(stream => stream.Item1 != "data").ToList()).ToList();
         var config = CreateConfig(RemuxOriginalFileService.QuarantineAction);
 
         var queue = new BatchOperationQueueService(_configService, config);

@@ -132,8 +132,9 @@ public sealed class MkvRemuxService
     }
 
     // ffprobe, not mkvmerge: mkvmerge does not read MP4 timed-text subtitles (mov_text), so it misses them on both sides.
+    // Data streams (timecode, metadata) are not counted: Matroska cannot hold them.
     private static string GetStreamTypes(VideoTechnicalMetadata? metadata)
     {
-        return string.Join(", ", metadata?.Streams.Select(stream => stream.Type) ?? []);
+        return string.Join(", ", metadata?.Streams.Select(stream => stream.Type).Where(type => type is "video" or "audio" or "subtitle") ?? []);
     }
 }
