@@ -153,6 +153,23 @@ public sealed class BatchOperationQueueTests : IDisposable
         Assert.Equal(
             [Path.Combine("Filmy", "Corrupt.mp4"), Path.Combine("Filmy", "Good.mkv")],
             _database.GetAllMediaItems().Select(item => item.RelativePath).Order());
+
+        // Cancelled while mkvmerge or the verification runs: the unfinished MKV goes, the original and its row stay.
+        var later = _files.Path("library/Filmy/Later.mp4");
+        File.Copy(good, later);
+        var laterItem = new MediaItem { Title = "Later", RelativePath = Path.Combine("Filmy", "Later.mp4"), Category = "Filmy" };
+        _database.AddMediaItem(laterItem);
+        using var cancellation = new CancellationTokenSource();
+        var remux = service.RemuxAsync(_database, _library.RootPath, laterItem, cancellation.Token);
+        while (!File.Exists(Path.ChangeExtension(later, ".mkv")) && !remux.IsCompleted)
+        {
+            await Task.Delay(5);
+        }
+
+        cancellation.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => remux);
+        Assert.False(File.Exists(Path.ChangeExtension(later, ".mkv")));
+        Assert.Equal(laterItem.RelativePath, _database.GetAllMediaItems().Single(item => item.Id == laterItem.Id).RelativePath);
     }
 
     private string AddItem(string relativePath, string category, params string[] ffmpegArguments)

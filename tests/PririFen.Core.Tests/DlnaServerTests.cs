@@ -235,9 +235,36 @@ public sealed class DlnaServerTests : IClassFixture<DlnaLibraryFixture>, IAsyncL
     [NetnsFact]
     public async Task RendererIsDiscoveredAndPlaysPausesSeeksSetsVolumeAndStops()
     {
+        // Two more devices answer the search: one never sends its description, the other sends an empty one. Both are skipped.
+        const string brokenDevices = """
+            import socket, struct, threading, time
+            from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+            class Handler(BaseHTTPRequestHandler):
+                def do_GET(self):
+                    if self.path == "/silent.xml":
+                        time.sleep(8)
+                    self.send_response(200)
+                    self.send_header("Content-Length", "0")
+                    self.end_headers()
+            http = ThreadingHTTPServer(("", 0), Handler)
+            threading.Thread(target=http.serve_forever, daemon=True).start()
+            s = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
+            s.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
+            s.bind(("", 1900))
+            s.setsockopt(socket.IPPROTO_IP, socket.IP_ADD_MEMBERSHIP, struct.pack("4s4s", socket.inet_aton("239.255.255.250"), socket.inet_aton("0.0.0.0")))
+            print("ready", flush=True)
+            while True:
+                data, sender = s.recvfrom(4096)
+                probe = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
+                probe.connect(sender)
+                for name in ("silent", "empty"):
+                    s.sendto(("HTTP/1.1 200 OK\r\nLOCATION: http://%s:%d/%s.xml\r\n\r\n" % (probe.getsockname()[0], http.server_port, name)).encode(), sender)
+            """;
+        await StartInTvNamespaceAsync("-c", brokenDevices);
         var tv = await StartInTvNamespaceAsync(Path.Combine(FindRepositoryRoot(), "stubs", "upnp-tv", "tv.py"));
         var discovery = new UpnpRendererDiscoveryService(IPAddress.Parse(_service.Status.LocalAddress));
-        var device = (await discovery.DiscoverAsync(TimeSpan.FromSeconds(2))).Single(found => found.FriendlyName == "Stand-in TV");
+        var device = (await discovery.DiscoverAsync(TimeSpan.FromSeconds(2))).Single();
+        Assert.Equal("Stand-in TV", device.FriendlyName);
         Assert.True(device.SupportsAvTransport && device.SupportsRenderingControl && device.SupportsConnectionManager);
         Assert.True(_service.TryGetPlaybackResource(LibraryId, _library.Alpha.Id, out var resource));
         using var controller = new UpnpRendererController();
@@ -289,6 +316,25 @@ public sealed class DlnaServerTests : IClassFixture<DlnaLibraryFixture>, IAsyncL
             Assert.Equal($"read {length} bytes from {BaseUrl}dlna/compatible/{Uri.EscapeDataString(resource!.ObjectId)}",
                 await ReadLineAsync(tv, line => line.StartsWith("read ")));
             await controller.StopAsync(device);
+        }
+        finally
+        {
+            Directory.Delete(_library.Files.Path("dlna-cache"), true);
+        }
+    }
+
+    [NetnsFact]
+    public async Task ServerStoppedWhileACopyIsPreparedFailsThePreparation()
+    {
+        try
+        {
+            Assert.True(_service.TryGetPlaybackResource(LibraryId, _library.Beta.Id, out var resource));
+
+            // The user stops the server as the conversion ends, before the copy's address is handed on.
+            var preparation = await _service.PrepareCompatiblePlaybackAsync(resource!, new StopAtEndProgress(_service));
+
+            Assert.False(preparation.IsSuccess);
+            Assert.Equal(DlnaServerState.Stopped, _service.Status.State);
         }
         finally
         {
@@ -383,5 +429,16 @@ public sealed class DlnaServerTests : IClassFixture<DlnaLibraryFixture>, IAsyncL
     private sealed class ListProgress<T>(List<T> values) : IProgress<T>
     {
         public void Report(T value) => values.Add(value);
+    }
+
+    private sealed class StopAtEndProgress(DlnaService service) : IProgress<DlnaCompatibilityProgress>
+    {
+        public void Report(DlnaCompatibilityProgress value)
+        {
+            if (value.Percent >= 100)
+            {
+                service.StopAsync().GetAwaiter().GetResult();
+            }
+        }
     }
 }

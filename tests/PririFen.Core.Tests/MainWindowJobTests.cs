@@ -84,6 +84,38 @@ public sealed class MainWindowJobTests : IDisposable
     }
 
     [Fact]
+    public async Task SeriesArtworkThatCannotBeDownloadedLeavesTheRestOfTheRefresh()
+    {
+        var database = CreateDatabase(Episode(1));
+        var images = new ImageServer();
+        // Closed: the poster, backdrop and logo downloads are refused.
+        images.Dispose();
+        var details = new OnlineSeriesDetails
+        {
+            Title = "Show",
+            Description = "O seriálu",
+            PosterUrl = images.Url("poster.jpg"),
+            BackdropUrl = images.Url("backdrop.jpg"),
+            LogoUrl = images.Url("logo.png"),
+            MetadataBundle = new OnlineMetadataBundle
+            {
+                Snapshots = { new OnlineMetadataSnapshot { Provider = "TMDb", EntityType = "Series", ProviderEntityId = "77", RawJson = "{}" } }
+            }
+        };
+
+        var result = await new SeriesMetadataApplier(_root).ApplySeriesMetadataAsync(database, GetEpisodes(database), details);
+
+        Assert.Equal((1, 0), (result.UpdatedEpisodes, result.DownloadedPosters));
+        var episode = GetEpisodes(database).Single();
+        Assert.Equal(("O seriálu", "", "", ""), (episode.SeriesDescription, episode.PosterRelativePath, episode.BackdropRelativePath, episode.LogoRelativePath));
+        using var connection = new SqliteConnection($"Data Source={Path.Combine(_root, "database.sqlite")}");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT COUNT(*) FROM OnlineMetadataMediaLinks";
+        Assert.Equal(1L, command.ExecuteScalar());
+    }
+
+    [Fact]
     public void FavouriteAndWatchedOfASeriesRowReachEveryEpisode()
     {
         var movie = new MediaItem { Title = "Film", RelativePath = "Filmy/Film.mkv", LastPlaybackPositionSeconds = 30 };

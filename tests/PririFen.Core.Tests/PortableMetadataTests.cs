@@ -38,23 +38,27 @@ public sealed class PortableMetadataTests : IDisposable
     public void Scan_AddsEveryVideoOnceWithFileNameSeriesTechnicalAndVrMetadata()
     {
         CopyVideo(Path.Combine("media", "VR", "Beach VR180 SBS.mkv"));
+        // A VR360 name without a layout: two eyes stacked make a square frame, two eyes side by side a four-to-one frame.
+        _files.Video(Path.Combine("media", "VR", "Dome 360.mkv"), "testsrc=size=90x90:rate=10:duration=1");
+        _files.Video(Path.Combine("media", "VR", "Planet 360.mkv"), "testsrc=size=320x80:rate=10:duration=1");
         File.WriteAllBytes(_files.Path(Path.Combine("media", "Filmy", "Broken.mkv")), new byte[2048]);
         var scanner = new MediaScannerService(_root, _database, FfmpegPath, null, MkvToolNixPath);
 
         var result = scanner.Scan();
         var second = scanner.Scan();
 
-        Assert.Equal(4, result.AddedItems);
+        Assert.Equal(6, result.AddedItems);
         Assert.Equal(1, result.FailedTechnicalMetadataItems);
         Assert.Equal(0, second.AddedItems);
         var items = _database.GetAllMediaItems().ToDictionary(item => Path.GetFileName(item.RelativePath));
-        Assert.Equal(4, items.Count);
+        Assert.Equal(6, items.Count);
         var movie = items["Pelisky (1999).mkv"];
         Assert.Equal(("Filmy", "Movie", "Pelisky", 1999), (movie.Category, movie.MediaType, movie.Title, movie.Year));
         Assert.Equal((160, 90, "h264"), (movie.VideoWidth, movie.VideoHeight, movie.VideoCodec));
         var episode = items["Navstevnici S01E02.mkv"];
         Assert.Equal(("Series", "Navstevnici", 1, 2), (episode.MediaType, episode.SeriesTitle, episode.SeasonNumber, episode.EpisodeNumber));
         Assert.Equal(("VR180", "Equirectangular", "SBS"), (items["Beach VR180 SBS.mkv"].VideoMode, items["Beach VR180 SBS.mkv"].Projection, items["Beach VR180 SBS.mkv"].StereoLayout));
+        Assert.Equal(("VR360", "OU", "SBS"), (items["Dome 360.mkv"].VideoMode, items["Dome 360.mkv"].StereoLayout, items["Planet 360.mkv"].StereoLayout));
         Assert.Equal(0, items["Broken.mkv"].VideoWidth);
     }
 

@@ -290,6 +290,11 @@ public class SeriesMetadataApplier
 
         MediaItem owner = episodes.First();
         string relativePath = await DownloadSeriesArtworkAsync(owner, details.PosterUrl, "posters", "poster");
+        if (relativePath == "")
+        {
+            return 0;
+        }
+
         databaseService.UpdateMediaItemArtwork(owner.Id, relativePath, owner.ThumbnailRelativePath);
         owner.PosterRelativePath = relativePath;
 
@@ -331,16 +336,24 @@ public class SeriesMetadataApplier
         string version = DateTime.Now.ToString("yyyyMMddHHmmssfff");
         string destinationPath = Path.Combine(artworkDirectory, $"{owner.Id}-series-{fileRole}-{version}{extension}");
 
-        using HttpClient httpClient = new();
-        await using Stream sourceStream = await httpClient.GetStreamAsync(artworkUrl);
-        await using FileStream targetStream = new(
-            destinationPath,
-            FileMode.CreateNew,
-            FileAccess.Write,
-            FileShare.None);
+        try
+        {
+            using HttpClient httpClient = new();
+            await using Stream sourceStream = await httpClient.GetStreamAsync(artworkUrl);
+            await using FileStream targetStream = new(
+                destinationPath,
+                FileMode.CreateNew,
+                FileAccess.Write,
+                FileShare.None);
 
-        await sourceStream.CopyToAsync(targetStream);
-        return Path.GetRelativePath(_libraryRoot, destinationPath);
+            await sourceStream.CopyToAsync(targetStream);
+            return Path.GetRelativePath(_libraryRoot, destinationPath);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or HttpRequestException or NotSupportedException)
+        {
+            // Chybějící plakát, pozadí nebo logo seriálu nemá blokovat zbytek obnovy.
+            return "";
+        }
     }
 
     private async Task<int> DownloadSeasonPostersAsync(

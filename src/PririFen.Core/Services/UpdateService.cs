@@ -15,7 +15,7 @@ public class UpdateCheckResult
 
 public class UpdateService
 {
-    public const string DefaultUpdateSource = "http://updates.example/aktualizace/evrivo/";
+    public const string DefaultUpdateSource = "https://updates.example/aktualizace/evrivo/";
     public const string DefaultFallbackUpdateSource = @"\\fileserver.example\web\soft\aktualizace\evrivo";
 
     public async Task<UpdateCheckResult> CheckForUpdatesAsync(

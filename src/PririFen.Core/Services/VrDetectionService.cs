@@ -77,12 +77,13 @@ public static class VrDetectionService
             return "SBS";
         }
 
-        if (width <= 0 || height <= 0 || width < height * 2)
+        if (width <= 0 || height <= 0)
         {
             return "SBS";
         }
 
-        return "None";
+        // An equirectangular 360 frame is 2:1 for one eye, 1:1 for two eyes stacked and 4:1 for two eyes side by side.
+        return width >= height * 3 ? "SBS" : width * 2 < height * 3 ? "OU" : "None";
     }
 
     private static bool PathContainsVrSegment(string relativePath)

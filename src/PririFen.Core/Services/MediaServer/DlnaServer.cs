@@ -83,9 +83,15 @@ public sealed class DlnaServer : IAsyncDisposable
             await _catalogService.RefreshAsync(cancellationToken).ConfigureAwait(false);
         }
 
+        // The server may have been stopped while the copy was being prepared.
+        if (_httpServer is not { } httpServer)
+        {
+            return DlnaCompatiblePlaybackPreparation.Failed("DLNA media is no longer available.");
+        }
+
         return result.IsSuccess
             ? DlnaCompatiblePlaybackPreparation.Completed(
-                resource with { MediaUrl = _httpServer.BaseUrl + "dlna/compatible/" + Uri.EscapeDataString(resource.ObjectId), MimeType = "video/mp4" },
+                resource with { MediaUrl = httpServer.BaseUrl + "dlna/compatible/" + Uri.EscapeDataString(resource.ObjectId), MimeType = "video/mp4" },
                 result.IsCached)
             : DlnaCompatiblePlaybackPreparation.Failed(result.Error);
     }
@@ -232,7 +238,7 @@ public sealed class DlnaServer : IAsyncDisposable
                 {
                     await _catalogService.RefreshAsync(cancellationToken).ConfigureAwait(false);
                 }
-                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or Microsoft.Data.Sqlite.SqliteException)
+                catch (Exception exception) when (exception is not OperationCanceledException)
                 {
                     _log?.Invoke("DLNA catalog refresh failed: " + exception.Message);
                 }

@@ -56,9 +56,10 @@ public sealed class DlnaService : IAsyncDisposable
         IProgress<DlnaCompatibilityProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
-        return _server is null
+        var server = _server;
+        return server is null
             ? Task.FromResult(DlnaCompatiblePlaybackPreparation.Failed("DLNA server is not running."))
-            : _server.PrepareCompatiblePlaybackAsync(resource, progress, cancellationToken);
+            : server.PrepareCompatiblePlaybackAsync(resource, progress, cancellationToken);
     }
 
     /// <summary>
@@ -76,9 +77,10 @@ public sealed class DlnaService : IAsyncDisposable
         IProgress<DlnaCompatibilityBatchProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
-        return _server is null
+        var server = _server;
+        return server is null
             ? Task.FromResult(DlnaCompatibilityBatchResult.Unavailable)
-            : _server.PrepareMissingCompatibilityCopiesAsync(progress, cancellationToken);
+            : server.PrepareMissingCompatibilityCopiesAsync(progress, cancellationToken);
     }
 
     /// <summary>

@@ -269,9 +269,13 @@ public sealed class MediaCatalogService : IMediaCatalogService
 
         lock (_snapshotLock)
         {
-            _snapshot = snapshot;
-            _itemsByObjectId = snapshot.Items
-                .ToDictionary(item => item.ObjectId, StringComparer.Ordinal);
+            // A refresh that read the libraries earlier and finishes later does not replace a newer snapshot.
+            if (snapshot.Version > _snapshot.Version)
+            {
+                _snapshot = snapshot;
+                _itemsByObjectId = snapshot.Items
+                    .ToDictionary(item => item.ObjectId, StringComparer.Ordinal);
+            }
         }
 
         return snapshot;

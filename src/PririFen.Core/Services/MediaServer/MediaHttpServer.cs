@@ -586,7 +586,7 @@ public sealed class MediaHttpServer : IAsyncDisposable
 
         return new HttpRequest(
             requestLine[0],
-            Uri.UnescapeDataString(requestLine[1]),
+            requestLine[1],
             headers,
             Encoding.UTF8.GetString(bodyBytes));
     }

@@ -138,9 +138,16 @@ public sealed class SsdpService : IAsyncDisposable
                                  searchTarget.Equals(target.NotificationType, StringComparison.OrdinalIgnoreCase))
                 .ToList();
 
-            foreach (var target in matchingTargets)
+            try
             {
-                await SendSearchResponseAsync(result.RemoteEndPoint, target, cancellationToken).ConfigureAwait(false);
+                foreach (var target in matchingTargets)
+                {
+                    await SendSearchResponseAsync(result.RemoteEndPoint, target, cancellationToken).ConfigureAwait(false);
+                }
+            }
+            catch (SocketException exception)
+            {
+                _log?.Invoke($"SSDP search response to {result.RemoteEndPoint.Address} failed: {exception.Message}");
             }
 
             _log?.Invoke($"SSDP M-SEARCH received from {result.RemoteEndPoint.Address}.");
@@ -152,7 +159,14 @@ public sealed class SsdpService : IAsyncDisposable
         using var timer = new PeriodicTimer(AnnouncementInterval);
         while (await timer.WaitForNextTickAsync(cancellationToken).ConfigureAwait(false))
         {
-            await SendAnnouncementsAsync("ssdp:alive", cancellationToken).ConfigureAwait(false);
+            try
+            {
+                await SendAnnouncementsAsync("ssdp:alive", cancellationToken).ConfigureAwait(false);
+            }
+            catch (SocketException exception)
+            {
+                _log?.Invoke("SSDP announcement failed: " + exception.Message);
+            }
         }
     }
 
@@ -259,6 +273,9 @@ public sealed class SsdpService : IAsyncDisposable
         {
         }
         catch (SocketException)
+        {
+        }
+        catch (ObjectDisposedException)
         {
         }
     }

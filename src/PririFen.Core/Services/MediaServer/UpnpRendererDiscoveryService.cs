@@ -177,7 +177,9 @@ public sealed class UpnpRendererDiscoveryService
             var xml = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
             return ParseDeviceDescription(xml, announcement.Location, announcement.RemoteAddress);
         }
-        catch (Exception exception) when (exception is HttpRequestException or IOException or XmlException or InvalidOperationException)
+        // A device that sends no description in time (the client's timeout) or an empty one is skipped.
+        catch (Exception exception) when (exception is HttpRequestException or IOException or XmlException or InvalidOperationException or ArgumentException
+            || exception is OperationCanceledException && !cancellationToken.IsCancellationRequested)
         {
             return null;
         }

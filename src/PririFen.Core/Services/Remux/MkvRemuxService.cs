@@ -48,16 +48,27 @@ public sealed class MkvRemuxService
 
         var targetPath = RemuxOriginalFileService.GetAvailableDestinationPath(Path.ChangeExtension(sourcePath, ".mkv"));
         entry.TargetPath = targetPath;
-        var merge = await _processRunner.RunAsync(_mkvmergePath, ["--output", targetPath, sourcePath], ToolTimeout, cancellationToken);
-
-        // mkvmerge exits with 1 when it only printed warnings.
-        var (failureKey, diagnostic) = merge.TimedOut || merge.ExitCode > 1
-            ? ("BatchQueue.Remux.MkvmergeFailed", (merge.StandardOutput + merge.StandardError).Trim())
-            : await VerifyAsync(sourcePath, targetPath, cancellationToken);
-        if (failureKey is null
-            && !databaseService.TrySwitchMediaItemFile(item.Id, item.RelativePath, Path.GetRelativePath(libraryRoot, targetPath), new FileInfo(targetPath).Length))
+        string? failureKey;
+        string diagnostic;
+        try
         {
-            failureKey = "BatchQueue.Remux.DatabaseSwitchFailed";
+            var merge = await _processRunner.RunAsync(_mkvmergePath, ["--output", targetPath, sourcePath], ToolTimeout, cancellationToken);
+
+            // mkvmerge exits with 1 when it only printed warnings.
+            (failureKey, diagnostic) = merge.TimedOut || merge.ExitCode > 1
+                ? ("BatchQueue.Remux.MkvmergeFailed", (merge.StandardOutput + merge.StandardError).Trim())
+                : await VerifyAsync(sourcePath, targetPath, cancellationToken);
+            if (failureKey is null
+                && !databaseService.TrySwitchMediaItemFile(item.Id, item.RelativePath, Path.GetRelativePath(libraryRoot, targetPath), new FileInfo(targetPath).Length))
+            {
+                failureKey = "BatchQueue.Remux.DatabaseSwitchFailed";
+            }
+        }
+        catch
+        {
+            // Cancelled, or the probe's output could not be read: no unfinished or unverified MKV stays beside the original.
+            File.Delete(targetPath);
+            throw;
         }
 
         if (failureKey is not null)
