@@ -37,6 +37,8 @@ public partial class MediaItemEditWindow : Window
     private bool _technicalMetadataChanged;
     private bool _isUpdatingGenreChoices;
     private OnlineMetadataBundle? _pendingOnlineMetadata;
+    // Replaced or removed artwork is deleted on save: until then the database still refers to it.
+    private readonly List<(string? PreviousPath, string NewPath)> _replacedArtwork = [];
 
     public MediaItemEditWindow(
         MediaItemListRow item,
@@ -295,8 +297,8 @@ public partial class MediaItemEditWindow : Window
         PosterImage.Source = null;
         PosterPlaceholderTextBlock.Visibility = Visibility.Visible;
         SetArtworkPreviewLayout(false);
-        DeletePreviousArtwork(previousPosterFullPath, "");
-        DeletePreviousArtwork(previousThumbnailFullPath, "");
+        _replacedArtwork.Add((previousPosterFullPath, ""));
+        _replacedArtwork.Add((previousThumbnailFullPath, ""));
     }
 
     private async void SearchOnlineMetadataButton_Click(object sender, RoutedEventArgs e)
@@ -388,7 +390,9 @@ public partial class MediaItemEditWindow : Window
                 exception is IOException ||
                 exception is UnauthorizedAccessException ||
                 exception is HttpRequestException ||
-                exception is NotSupportedException)
+                exception is NotSupportedException ||
+                exception is FileFormatException ||
+                exception is TaskCanceledException)
             {
                 AppMessageBox.Show(
                     this,
@@ -413,7 +417,8 @@ public partial class MediaItemEditWindow : Window
                 exception is IOException ||
                 exception is UnauthorizedAccessException ||
                 exception is HttpRequestException ||
-                exception is NotSupportedException)
+                exception is NotSupportedException ||
+                exception is TaskCanceledException)
             {
                 AppMessageBox.Show(
                     this,
@@ -438,7 +443,8 @@ public partial class MediaItemEditWindow : Window
                 exception is IOException ||
                 exception is UnauthorizedAccessException ||
                 exception is HttpRequestException ||
-                exception is NotSupportedException)
+                exception is NotSupportedException ||
+                exception is TaskCanceledException)
             {
                 AppMessageBox.Show(
                     this,
@@ -459,7 +465,8 @@ public partial class MediaItemEditWindow : Window
                 exception is IOException ||
                 exception is UnauthorizedAccessException ||
                 exception is HttpRequestException ||
-                exception is NotSupportedException)
+                exception is NotSupportedException ||
+                exception is TaskCanceledException)
             {
                 AppMessageBox.Show(
                     this,
@@ -502,8 +509,8 @@ public partial class MediaItemEditWindow : Window
         }
 
         CreateThumbnail(destinationPath, thumbnailPath);
-        DeletePreviousArtwork(previousPosterPath, destinationPath);
-        DeletePreviousArtwork(previousThumbnailPath, thumbnailPath);
+        _replacedArtwork.Add((previousPosterPath, destinationPath));
+        _replacedArtwork.Add((previousThumbnailPath, thumbnailPath));
         _posterRelativePath = Path.GetRelativePath(_libraryRoot, destinationPath);
         _thumbnailRelativePath = Path.GetRelativePath(_libraryRoot, thumbnailPath);
         PosterPathTextBox.Text = _posterRelativePath;
@@ -535,7 +542,7 @@ public partial class MediaItemEditWindow : Window
             await sourceStream.CopyToAsync(targetStream);
         }
 
-        DeletePreviousArtwork(previousPath, destinationPath);
+        _replacedArtwork.Add((previousPath, destinationPath));
         return Path.GetRelativePath(_libraryRoot, destinationPath);
     }
 
@@ -594,7 +601,7 @@ public partial class MediaItemEditWindow : Window
 
         foreach (var previousActorPhotoPath in previousActorPhotoPaths)
         {
-            DeletePreviousArtwork(previousActorPhotoPath, "");
+            _replacedArtwork.Add((previousActorPhotoPath, ""));
         }
 
         return string.Join("|", relativePaths);
@@ -722,9 +729,24 @@ public partial class MediaItemEditWindow : Window
         var previousThumbnailPath = GetSafeLibraryPath(_thumbnailRelativePath);
 
         File.Copy(dialog.FileName, destinationPath, true);
-        CreateThumbnail(dialog.FileName, thumbnailPath);
-        DeletePreviousArtwork(previousPosterPath, destinationPath);
-        DeletePreviousArtwork(previousThumbnailPath, thumbnailPath);
+        try
+        {
+            CreateThumbnail(dialog.FileName, thumbnailPath);
+        }
+        catch (Exception exception) when (exception is NotSupportedException || exception is FileFormatException)
+        {
+            // Not a picture that can be decoded: the copy goes and the poster stays as it was.
+            File.Delete(destinationPath);
+            AppMessageBox.Show(
+                this,
+                Format("MediaEdit.ThumbnailGenerateFailed", exception.Message),
+                T("MediaEdit.SelectPosterTitle"),
+                icon: MessageBoxImage.Warning);
+            return;
+        }
+
+        _replacedArtwork.Add((previousPosterPath, destinationPath));
+        _replacedArtwork.Add((previousThumbnailPath, thumbnailPath));
 
         _posterRelativePath = Path.GetRelativePath(_libraryRoot, destinationPath);
         _thumbnailRelativePath = Path.GetRelativePath(_libraryRoot, thumbnailPath);
@@ -756,7 +778,7 @@ public partial class MediaItemEditWindow : Window
             return;
         }
 
-        DeletePreviousArtwork(GetSafeLibraryPath(_backdropRelativePath), "");
+        _replacedArtwork.Add((GetSafeLibraryPath(_backdropRelativePath), ""));
         _backdropRelativePath = "";
         BackdropPathTextBox.Text = GetArtworkPathDisplay("");
     }
@@ -785,7 +807,7 @@ public partial class MediaItemEditWindow : Window
             return;
         }
 
-        DeletePreviousArtwork(GetSafeLibraryPath(_logoRelativePath), "");
+        _replacedArtwork.Add((GetSafeLibraryPath(_logoRelativePath), ""));
         _logoRelativePath = "";
         LogoPathTextBox.Text = GetArtworkPathDisplay("");
     }
@@ -824,7 +846,7 @@ public partial class MediaItemEditWindow : Window
         var fileName = $"{_item.Id}-{fileRole}-{DateTime.Now:yyyyMMddHHmmssfff}{extension}";
         var destinationPath = Path.Combine(artworkDirectory, fileName);
         File.Copy(dialog.FileName, destinationPath, false);
-        DeletePreviousArtwork(GetSafeLibraryPath(previousRelativePath), destinationPath);
+        _replacedArtwork.Add((GetSafeLibraryPath(previousRelativePath), destinationPath));
         return Path.GetRelativePath(_libraryRoot, destinationPath);
     }
 
@@ -931,6 +953,11 @@ public partial class MediaItemEditWindow : Window
                     VideoBitRate = _item.VideoBitRate,
                     OverallBitRate = _item.OverallBitRate,
                 });
+        }
+
+        foreach (var (previousPath, newPath) in _replacedArtwork)
+        {
+            DeletePreviousArtwork(previousPath, newPath);
         }
 
         DialogResult = true;

@@ -151,6 +151,10 @@ public partial class OnlineMetadataSearchWindow : Window
         }
 
         StatusTextBlock.Text = T("OnlineSearch.LoadingDetailAndPosters");
+        // The previous result's artwork must not be applied to this one while its own is loading.
+        PostersListBox.ItemsSource = null;
+        BackdropsListBox.ItemsSource = null;
+        LogosListBox.ItemsSource = null;
         try
         {
             var details = await _metadataService.GetMovieDetailsAsync(result.SourceItemId);

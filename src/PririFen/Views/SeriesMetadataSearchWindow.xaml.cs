@@ -137,6 +137,8 @@ public partial class SeriesMetadataSearchWindow : Window
         }
 
         StatusTextBlock.Text = T("OnlineSearch.LoadingDetailAndPosters");
+        // The previous result's artwork must not be applied to this one while its own is loading.
+        ClearArtworkPreview();
         try
         {
             var artwork = await _metadataService.GetSeriesArtworkAsync(result.SourceItemId);

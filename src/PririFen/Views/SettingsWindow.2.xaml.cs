@@ -510,7 +510,7 @@ public partial class SettingsWindow : Window
         }
 
         foreach (var group in candidates
-                     .Where(candidate => !groupedCandidateIds.Contains(candidate.UniqueId))
+                     .Where(candidate => !groupedCandidateIds.Contains(candidate.UniqueId) && (candidate.FileSize > 0 || candidate.DurationSeconds > 0))
                      .GroupBy(candidate => $"{candidate.FileSize}|{GetDurationBucket(candidate.DurationSeconds)}")
                      .Where(group => group.Select(candidate => candidate.LibraryName).Distinct(StringComparer.CurrentCultureIgnoreCase).Count() > 1)
                      .OrderBy(group => group.Key, StringComparer.CurrentCultureIgnoreCase)

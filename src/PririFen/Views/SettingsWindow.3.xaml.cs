@@ -283,7 +283,7 @@ public partial class SettingsWindow : Window
                     result.DownloadedActorPhotos));
             }
 
-            HasChanges = matchedSeries > 0;
+            HasChanges |= matchedSeries > 0;
 
             AddStatusMessage(Format(
                 "Settings.Status.SeriesRefreshComplete",
