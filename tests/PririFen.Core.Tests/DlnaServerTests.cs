@@ -79,6 +79,18 @@ public sealed class DlnaLibraryFixture : IDisposable
 public sealed class DlnaServerTests : IClassFixture<DlnaLibraryFixture>, IAsyncLifetime
 {
     private const string LibraryId = "lib1";
+
+    /// <summary>Python that joins the SSDP group on port 1900 as socket s, prints "ready" and then runs the lines that follow for each datagram.</summary>
+    private const string SsdpGroupLoop = """
+        import socket, struct
+        s = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
+        s.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
+        s.bind(("", 1900))
+        s.setsockopt(socket.IPPROTO_IP, socket.IP_ADD_MEMBERSHIP, struct.pack("4s4s", socket.inet_aton("239.255.255.250"), socket.inet_aton("0.0.0.0")))
+        print("ready", flush=True)
+        while True:
+
+        """;
     private readonly DlnaLibraryFixture _library;
     private readonly string _configPath;
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(10) };
@@ -237,7 +249,7 @@ public sealed class DlnaServerTests : IClassFixture<DlnaLibraryFixture>, IAsyncL
     {
         // Two more devices answer the search: one never sends its description, the other sends an empty one. Both are skipped.
         const string brokenDevices = """
-            import socket, struct, threading, time
+            import socket, threading, time
             from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
             class Handler(BaseHTTPRequestHandler):
                 def do_GET(self):
@@ -248,12 +260,8 @@ public sealed class DlnaServerTests : IClassFixture<DlnaLibraryFixture>, IAsyncL
                     self.end_headers()
             http = ThreadingHTTPServer(("", 0), Handler)
             threading.Thread(target=http.serve_forever, daemon=True).start()
-            s = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
-            s.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
-            s.bind(("", 1900))
-            s.setsockopt(socket.IPPROTO_IP, socket.IP_ADD_MEMBERSHIP, struct.pack("4s4s", socket.inet_aton("239.255.255.250"), socket.inet_aton("0.0.0.0")))
-            print("ready", flush=True)
-            while True:
+
+            """ + SsdpGroupLoop + """
                 data, sender = s.recvfrom(4096)
                 probe = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
                 probe.connect(sender)
@@ -345,14 +353,7 @@ public sealed class DlnaServerTests : IClassFixture<DlnaLibraryFixture>, IAsyncL
     [NetnsFact]
     public async Task ApplyingDisabledConfigStopsServerWithByebyeAndFreesPort()
     {
-        const string listener = """
-            import socket, struct
-            s = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
-            s.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
-            s.bind(("", 1900))
-            s.setsockopt(socket.IPPROTO_IP, socket.IP_ADD_MEMBERSHIP, struct.pack("4s4s", socket.inet_aton("239.255.255.250"), socket.inet_aton("0.0.0.0")))
-            print("ready", flush=True)
-            while True:
+        const string listener = SsdpGroupLoop + """
                 print(s.recv(4096).decode().replace("\r\n", "|"), flush=True)
             """;
         var notifications = await StartInTvNamespaceAsync("-c", listener);
