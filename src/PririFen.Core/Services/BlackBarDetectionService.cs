@@ -139,7 +139,7 @@ public sealed partial class BlackBarDetectionService
 
     private static IReadOnlyList<double> CreateSamplePositions(double durationSeconds)
     {
-        if (durationSeconds <= MinimumRemovedPixels)
+        if (durationSeconds <= 8)
         {
             return [Math.Max(0, durationSeconds / 2 - 1)];
         }
