@@ -44,7 +44,7 @@ public partial class TvMazeSeriesMetadataService : IOnlineSeriesMetadataService
         return GetSeriesDetailsAsync(ParseSourceItemId(sourceItemId), cancellationToken);
     }
 
-    public async Task<OnlineArtworkSet?> GetSeriesArtworkAsync(string sourceItemId, CancellationToken cancellationToken = default)
+    public async Task<OnlineArtworkSet> GetSeriesArtworkAsync(string sourceItemId, CancellationToken cancellationToken = default)
     {
         var details = await GetSeriesDetailsAsync(sourceItemId, cancellationToken);
         return new OnlineArtworkSet
