@@ -4,7 +4,7 @@ using System.Text;
 namespace PririFen.Services.MediaServer;
 
 /// <summary>
-/// スマートTV側から見える安定したDLNA ObjectIDを作る敬
+/// スマートTV側から見える安定したDLNA ObjectIDを作る。
 /// </summary>
 public static class DlnaObjectId
 {
@@ -16,8 +16,8 @@ public static class DlnaObjectId
     private const string YearPrefix = "y.";
 
     /// <summary>
-    /// DLNAのコンテンツディレクトリIDを作る敬
-    /// 作る最後のステップとして、Base64Urlでエンコードします敬
+    /// DLNAのコンテンツディレクトリIDを作る。
+    /// 作る最後のステップとして、Base64Urlでエンコードします。
     /// </summary>
     public static string CreateMediaId(string libraryId, string mediaItemId)
     {
@@ -46,8 +46,8 @@ public static class DlnaObjectId
     }
 
     /// <summary>
-    /// ディレクトリを作るためのIDも含みます敬
-    /// 全てをBase64でエンコードするようにして、入力文字に制限を設けない敬
+    /// ディレクトリを作るためのIDも含みます。
+    /// 全てをBase64でエンコードするようにして、入力文字に制限を設けない。
     /// </summary>
     public static string CreateSeriesId(string category, string seriesTitle) => SeriesPrefix + Encode(category) + "." + Encode(seriesTitle);
 

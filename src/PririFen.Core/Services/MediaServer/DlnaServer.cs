@@ -37,7 +37,7 @@ public sealed class DlnaServer : IAsyncDisposable
     }
 
     /// <summary>
-    /// DLNA ObjectIdに対応する読み取り専用資料を上書きせずに取得敬
+    /// DLNA ObjectIdに対応する読み取り専用資料を上書きせずに取得。
     /// </summary>
     public bool TryGetPlaybackResource(string libraryId, string mediaItemId, out DlnaPlaybackResource resource)
     {
@@ -224,8 +224,8 @@ public sealed class DlnaServer : IAsyncDisposable
     public async ValueTask DisposeAsync() => await StopAsync().ConfigureAwait(false);
 
     /// <summary>
-    /// Watches local folder changes and exposes compatible files discovered after startup敬
-    /// This intentionally polls without touching any source files敬
+    /// Watches local folder changes and exposes compatible files discovered after startup.
+    /// This intentionally polls without touching any source files.
     /// </summary>
     private async Task RefreshCatalogLoopAsync(CancellationToken cancellationToken)
     {
