@@ -131,7 +131,7 @@ public sealed class DlnaServer : IAsyncDisposable
             var currentItemNumber = index + 1;
             var itemProgress = new Progress<DlnaCompatibilityProgress>(value =>
             {
-                var overallPercent = (double)(completedBeforeCurrent + value.Percent / 100d) / Math.Max(candidates.Count, 1) * 100d;
+                var overallPercent = (completedBeforeCurrent + value.Percent / 100d) / Math.Max(candidates.Count, 1) * 100d;
                 progress?.Report(new DlnaCompatibilityBatchProgress(overallPercent, currentItemNumber, candidates.Count, item.MediaItem.Title));
             });
             var result = await _compatibilityService.PrepareAsync(item, itemProgress, cancellationToken).ConfigureAwait(false);
