@@ -20,7 +20,7 @@ public sealed class DlnaCompatibilityService
     }
 
     /// <summary>
-    /// Says whether a compatible copy of the item's default tracks exists and is newer than the source file.
+    /// Says whether a compatible copy of the item's default tracks exists.
     /// </summary>
     public static DlnaCompatibilityStatus GetStatus(MediaCatalogItem item) => GetStatus(item, null, null);
 

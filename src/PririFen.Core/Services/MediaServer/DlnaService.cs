@@ -71,7 +71,7 @@ public sealed class DlnaService : IAsyncDisposable
     }
 
     /// <summary>
-    /// Prepares compatible copies for missing, failed, or stale cache entries across exposed resources.
+    /// Prepares compatible copies for missing or failed cache entries across exposed resources.
     /// </summary>
     public Task<DlnaCompatibilityBatchResult> PrepareMissingCompatibilityCopiesAsync(
         IProgress<DlnaCompatibilityBatchProgress>? progress = null,
