@@ -564,7 +564,7 @@ public partial class MediaItemEditWindow : Window
     {
         var peopleDirectory = Path.Combine(_libraryRoot, "people");
         Directory.CreateDirectory(peopleDirectory);
-        var previousActorPhotoPaths = GetActorPhotoPaths()
+        var previousActorPhotoPaths = GetActorPhotos()
             .Select(photo => photo.PhotoPath)
             .ToList();
 
@@ -1047,10 +1047,10 @@ public partial class MediaItemEditWindow : Window
 
     private void RefreshActorPhotosDisplay()
     {
-        ActorPhotosItemsControl.ItemsSource = GetActorPhotoPaths();
+        ActorPhotosItemsControl.ItemsSource = GetActorPhotos();
     }
 
-    private List<ActorPhotoViewModel> GetActorPhotoPaths()
+    private List<ActorPhotoViewModel> GetActorPhotos()
     {
         var actorNames = ActorsTextBox.Text
             .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
