@@ -99,10 +99,9 @@ public partial class OnlineMetadataSearchWindow : Window
 
         try
         {
-            var metadata = GetSelectedDetailsSourceItemId() == result.SourceItemId
+            SelectedMetadata = GetSelectedDetailsSourceItemId() == result.SourceItemId
                 ? _selectedDetails
                 : await _metadataService.GetMovieDetailsAsync(result.SourceItemId);
-            SelectedMetadata = metadata;
             if (SelectedMetadata == null)
             {
                 StatusTextBlock.Text = T("OnlineSearch.DetailLoadFailed");
@@ -138,8 +137,7 @@ public partial class OnlineMetadataSearchWindow : Window
     private async Task LoadPreviewForSelectedResultAsync()
     {
         var requestVersion = ++_previewRequestVersion;
-        var selectedItem = ResultsDataGrid.SelectedItem;
-        if (selectedItem is not OnlineMetadataSearchResult result)
+        if (ResultsDataGrid.SelectedItem is not OnlineMetadataSearchResult result)
         {
             PostersListBox.ItemsSource = null;
             BackdropsListBox.ItemsSource = null;
