@@ -1,18 +1,10 @@
 using System.IO;
 using System.Net.Http;
-using Microsoft.Win32;
 using PririFen.Config;
 using PririFen.Database;
 using PririFen.Models;
 using PririFen.Services;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Documents;
-using System.Windows.Shapes;
-using Image = System.Windows.Controls.Image;
-using TextBox = System.Windows.Controls.TextBox;
-using Path = System.IO.Path;
 
 namespace PririFen.Views;
 

@@ -1,18 +1,5 @@
-using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
-using PririFen.Config;
-using PririFen.Models;
 using PririFen.Models.WebServer;
-using PririFen.Services;
-using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
-using System.Data.Common;
-using Microsoft.Data.Sqlite;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Windows;
-using System.Windows.Controls;
 
 namespace PririFen.Views;
 

@@ -1,20 +1,14 @@
 using System.Windows;
 using System.IO;
-using System.Linq;
 using System.Net.Http;
 using System.Net.Sockets;
 using PririFen.Services;
 using PririFen.Config;
 using PririFen.Models.WebServer;
 using PririFen.Services.MediaServer;
-using PririFen.Services.WebServer;
 using PririFen.Views.WebServer;
 using Microsoft.Data.Sqlite;
-using Velopack;
 using System.Windows.Controls;
-using System.Windows.Threading;
-using Microsoft.Win32;
-using Path = System.IO.Path;
 
 namespace PririFen.Views
 {
