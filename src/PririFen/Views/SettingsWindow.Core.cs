@@ -194,7 +194,7 @@ public partial class SettingsWindow : Window
     private void LibraryDataGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         BatchCategoryComboBox.ItemsSource = LibraryDataGrid.SelectedItem is MediaLibraryConfig library
-            ? LoadDlnaCategories(library).Where(category => !string.IsNullOrWhiteSpace(category)).Distinct(StringComparer.OrdinalIgnoreCase).ToList()
+            ? LoadLibraryCategories(library).Where(category => !string.IsNullOrWhiteSpace(category)).Distinct(StringComparer.OrdinalIgnoreCase).ToList()
             : null;
         BatchCategoryComboBox.SelectedIndex = 0;
     }
@@ -503,7 +503,7 @@ public partial class SettingsWindow : Window
         return !string.IsNullOrWhiteSpace(left) && NormalizeDuplicateText(left) == NormalizeDuplicateText(right ?? "");
     }
 
-    private IEnumerable<string> LoadDlnaCategories(MediaLibraryConfig library)
+    private IEnumerable<string> LoadLibraryCategories(MediaLibraryConfig library)
     {
         try
         {
@@ -542,7 +542,7 @@ public partial class SettingsWindow : Window
                     LibraryId = library.Id,
                     LibraryName = library.Name,
                     IsShared = previous?.IsShared ?? configured?.IsEnabled ?? false,
-                    Categories = LoadDlnaCategories(library)
+                    Categories = LoadLibraryCategories(library)
                         .Concat(selectedCategorySet)
                         .Where(category => !string.IsNullOrWhiteSpace(category))
                         .Distinct(StringComparer.OrdinalIgnoreCase)

@@ -183,7 +183,7 @@ public partial class SettingsWindow : Window
                                    ?? configured?.Categories
                                    ?? [])
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var categories = LoadDlnaCategories(library)
+        var categories = LoadLibraryCategories(library)
             .Concat(selectedCategorySet)
             .Where(category => !string.IsNullOrWhiteSpace(category))
             .Distinct(StringComparer.OrdinalIgnoreCase)
