@@ -1,6 +1,5 @@
 using PririFen.Config;
 using PririFen.Services;
-using Xunit;
 
 namespace PririFen.Core.Tests;
 

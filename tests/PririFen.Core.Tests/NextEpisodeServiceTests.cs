@@ -1,6 +1,5 @@
 using PririFen.Models;
 using PririFen.Services;
-using Xunit;
 
 namespace PririFen.Core.Tests;
 

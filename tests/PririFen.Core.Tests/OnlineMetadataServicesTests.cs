@@ -2,7 +2,6 @@ using Microsoft.Data.Sqlite;
 using PririFen.Database;
 using PririFen.Models;
 using PririFen.Services;
-using Xunit;
 using static PririFen.Core.Tests.OnlineMetadataStubFixture;
 
 namespace PririFen.Core.Tests;

@@ -5,7 +5,6 @@ using PririFen.Database;
 using PririFen.Models;
 using PririFen.Models.PortableMetadata;
 using PririFen.Services;
-using Xunit;
 
 namespace PririFen.Core.Tests;
 

@@ -1,7 +1,6 @@
 using PririFen.Database;
 using PririFen.Models;
 using PririFen.Services;
-using Xunit;
 
 namespace PririFen.Core.Tests;
 

@@ -1,5 +1,4 @@
 using PririFen.Services;
-using Xunit;
 
 namespace PririFen.Core.Tests;
 

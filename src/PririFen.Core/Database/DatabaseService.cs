@@ -2,11 +2,9 @@ using PririFen.Models;
 using PririFen.Models.PortableMetadata;
 using PririFen.Services;
 using Microsoft.Data.Sqlite;
-using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 
 namespace PririFen.Database;

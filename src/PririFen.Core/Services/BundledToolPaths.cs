@@ -1,4 +1,3 @@
-using System.IO;
 using PririFen.Config;
 
 namespace PririFen.Services;

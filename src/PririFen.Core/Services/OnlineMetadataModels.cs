@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace PririFen.Services;
 
 public sealed class OnlineMetadataNormalizedData

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using PririFen.Database;
 using PririFen.Models;
 

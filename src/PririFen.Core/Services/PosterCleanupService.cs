@@ -1,5 +1,4 @@
 using PririFen.Database;
-using PririFen.Models;
 
 namespace PririFen.Services;
 

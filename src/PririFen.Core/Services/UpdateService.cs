@@ -1,4 +1,3 @@
-using System.IO;
 using Velopack;
 
 namespace PririFen.Services;

@@ -1,4 +1,3 @@
-using System.IO;
 using PririFen.Config;
 using PririFen.Database;
 using PririFen.Models;

@@ -1,6 +1,5 @@
 #nullable enable
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;

@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace PririFen.Services.MediaServer;
 
 public static class MediaMimeTypes

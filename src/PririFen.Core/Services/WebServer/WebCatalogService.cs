@@ -1,4 +1,3 @@
-using System.IO;
 using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Text;
