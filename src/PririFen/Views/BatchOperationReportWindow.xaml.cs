@@ -1,7 +1,5 @@
-using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using PririFen.Helpers;
 using PririFen.Models;
 using PririFen.Services;
 

@@ -1,6 +1,4 @@
-using System.Collections.Generic;
 using System.Windows;
-using PririFen.Helpers;
 using PririFen.Models;
 
 namespace PririFen.Views

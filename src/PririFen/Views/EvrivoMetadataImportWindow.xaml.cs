@@ -1,8 +1,5 @@
-using System.Collections.Generic;
 using System.ComponentModel;
-using System.Linq;
 using System.Windows;
-using System.Windows.Controls;
 using PririFen.Helpers;
 using PririFen.Models.PortableMetadata;
 using PririFen.Services;

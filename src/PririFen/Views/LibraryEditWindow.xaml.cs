@@ -1,7 +1,6 @@
 using System.IO;
 using System.Windows;
 using PririFen.Config;
-using PririFen.Helpers;
 using PririFen.Services;
 
 namespace PririFen.Views

@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using PririFen.Config;
 using PririFen.Database;
-using PririFen.Helpers;
 using PririFen.Models;
 using PririFen.Services;
 using System.IO;

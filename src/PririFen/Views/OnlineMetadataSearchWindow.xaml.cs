@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Input;
-using System.Net.Http;
 using PririFen.Services;
-using PririFen.Helpers;
 
 namespace PririFen.Views;
 

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Windows;
 using PririFen.Config;
 using PririFen.Database;
-using PririFen.Helpers;
 using PririFen.Services;
 
 namespace PririFen.Views;

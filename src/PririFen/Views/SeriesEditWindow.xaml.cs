@@ -1,7 +1,5 @@
-using System.Linq;
 using System.Windows;
 using PririFen.Database;
-using PririFen.Helpers;
 using PririFen.Models;
 using PririFen.Services;
 

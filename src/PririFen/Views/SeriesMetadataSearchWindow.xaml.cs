@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Input;
-using PririFen.Helpers;
 using PririFen.Services;
 
 namespace PririFen.Views;

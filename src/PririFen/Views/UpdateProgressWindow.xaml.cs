@@ -1,5 +1,4 @@
 using System.Windows;
-using PririFen.Helpers;
 
 namespace PririFen.Views;
 

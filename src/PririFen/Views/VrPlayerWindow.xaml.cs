@@ -1,4 +1,3 @@
-using System;
 using System.Globalization;
 using System.IO;
 using System.Net;
@@ -8,7 +7,6 @@ using System.Windows.Input;
 using Microsoft.Web.WebView2.Core;
 using PririFen.Config;
 using PririFen.Database;
-using PririFen.Helpers;
 using PririFen.Services;
 
 namespace PririFen.Views;
