@@ -299,7 +299,7 @@ public partial class VrPlayerWindow : Window
         var playLabel = WebUtility.HtmlEncode(T("Common.Play"));
         var muteLabel = WebUtility.HtmlEncode(T("Player.Mute"));
         var resetViewLabel = WebUtility.HtmlEncode(T("VrPlayer.ResetView"));
-        var fullscreenLabel = WebUtility.HtmlEncode(T(""));
+        var fullscreenLabel = WebUtility.HtmlEncode(T("Player.Fullscreen"));
         var markWatchedLabel = WebUtility.HtmlEncode(T("Player.MarkWatched"));
         var resetProgressLabel = WebUtility.HtmlEncode(T("Player.ResetProgress"));
         var errorTextJson = JsonSerializer.Serialize(T("VrPlayer.ScriptLoadFailed"));
@@ -307,7 +307,7 @@ public partial class VrPlayerWindow : Window
         var pauseTextJson = JsonSerializer.Serialize(T("Player.Pause"));
         var muteTextJson = JsonSerializer.Serialize(T("Player.Mute"));
         var unmuteTextJson = JsonSerializer.Serialize(T("Player.Unmute"));
-        var fullscreenTextJson = JsonSerializer.Serialize(T(""));
+        var fullscreenTextJson = JsonSerializer.Serialize(T("Player.Fullscreen"));
         var exitFullscreenTextJson = JsonSerializer.Serialize(T("Player.ExitFullscreen"));
         var volumeValue = (Math.Clamp(_config.PlayerVolume, 0, 100) / 100d).ToString(CultureInfo.InvariantCulture);
         var resumePositionSeconds = Math.Max(0, _resumePositionSeconds);
